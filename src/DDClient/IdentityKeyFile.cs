@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using PriviRen.RC.Crypto.PeerAuth;
+using static PriviRen.RC.Crypto.PeerAuth;
 
 namespace DDClient;
 

@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using PriviRen.RC.Crypto.PeerAuth;
+using static PriviRen.RC.Crypto.PeerAuth;
 using PriviRen.RC.DDClientLinux.Host;
 
 namespace DDClient;

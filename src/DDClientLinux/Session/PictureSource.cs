@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using PriviRen.RC.DDClientLinux.Input;
 using PriviRen.RC.DDClientLinux.X11;
 
 namespace PriviRen.RC.DDClientLinux.Session;

@@ -39,6 +39,22 @@ internal static partial class X11Errors {
     return 0;
   }
 
+  private static int s_installed;
+
+  [LibraryImport("libX11.so.6")]
+  private static unsafe partial nint XSetErrorHandler(delegate* unmanaged<nint, XErrorEvent*, int> handler);
+
+  [LibraryImport("libX11.so.6")]
+  private static unsafe partial nint XSetIOErrorHandler(delegate* unmanaged<nint, int> handler);
+
+  /// <summary>Puts both handlers in place. Called before every open, so only the first call
+  /// does anything.</summary>
+  public static unsafe void Install() {
+    if (Interlocked.Exchange(ref s_installed, 1) != 0) return;
+    XSetErrorHandler(&OnError);
+    XSetIOErrorHandler(&OnConnectionLost);
+  }
+
   /// <summary>Reads the error count with the last error and request codes,
   /// then resets the count.</summary>
   public static (int Count, byte LastCode, byte LastRequest) Take() {

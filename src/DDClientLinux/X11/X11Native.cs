@@ -218,4 +218,9 @@ internal static unsafe partial class X11Native {
     /// Does not free p.
     /// </summary>
     public static string? Utf8(nint p) => p == 0 ? null : Marshal.PtrToStringUTF8(p);
+
+    /// <summary>
+    /// Xlib's XDestroyImage is a macro: the image frees itself through its own function table.
+    /// </summary>
+    public static void DestroyImage(XImage* image) => image->destroy_image(image);
 }

@@ -232,14 +232,14 @@ namespace PriviRen.RC.DDClientLinux.X11
         /// How many padding bytes were not 0xFF, as counted while the copy
         /// normalises them.
         /// </param>
-        public unsafe bool Capture(byte[] bgrx, bool forcePlainGetImage, out long padNotFF, out string why)
+        public unsafe bool Capture(byte[] bgrx, bool useFallback, out long padNotFF, out string why)
         {
             padNotFF = 0;
             // Clearing stale errors first means a failed XGetImage reports the error code of its
             // own request.
             X11Errors.Take();
 
-            bool useShm = _shmImage != null && !forcePlainGetImage;
+            bool useShm = _shmImage != null && !useFallback;
             XImage* img;
             if (useShm)
             {

@@ -1,0 +1,32 @@
+using System.Diagnostics;
+
+// The tests share one X display and one pointer, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DDClientLinux.Tests;
+
+/// <summary>Runs the real ddclient-linux beside the tests, as a user would from a shell.</summary>
+internal static class Exe
+{
+    public static string Path => System.IO.Path.Combine(AppContext.BaseDirectory, "ddclient-linux");
+
+    public static ProcessStartInfo Info(params string[] args)
+    {
+        var psi = new ProcessStartInfo(Path) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        return psi;
+    }
+
+    /// <summary>Runs to the end (at most <paramref name="timeoutMs"/>) and gives the exit code and what it printed.</summary>
+    public static (int Code, string Out) Run(ProcessStartInfo psi, int timeoutMs = 60000)
+    {
+        using var p = Process.Start(psi)!;
+        p.StandardInput.Close();
+        var err = p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(timeoutMs)) { p.Kill(true); throw new TimeoutException(string.Join(' ', psi.ArgumentList) + " did not end"); }
+        return (p.ExitCode, output.Result + err.Result);
+    }
+
+    public static (int Code, string Out) Run(params string[] args) => Run(Info(args));
+}
