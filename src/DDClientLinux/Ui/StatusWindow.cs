@@ -159,7 +159,7 @@ internal sealed class StatusWindow : Window
     private void PasswordTyped()
     {
         // A result from the last attempt is stale the moment anything changes.
-        _pwResult.Text = "";
+        if ((_pw1.Text ?? "").Length + (_pw2.Text ?? "").Length > 0) _pwResult.Text = "";   // TextChanged comes after ShowPasswordResult empties the boxes
         UpdatePasswordControls();
     }
 
