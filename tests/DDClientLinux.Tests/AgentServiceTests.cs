@@ -167,23 +167,11 @@ public class AgentServiceTests
         public void Dispose() { Directory.Delete(State, true); Directory.Delete(Logs, true); }
     }
 
-    /// <summary>The seat stand-in, held under /tmp/seat.lock (flock, as `flock /tmp/seat.lock` takes
-    /// it) for as long as the test uses it.</summary>
+    /// <summary>The seat stand-in; runs of these tests are wrapped in `flock /tmp/seat.lock`, as
+    /// everything that uses it is.</summary>
     sealed class Seat : IDisposable
     {
-        readonly FileStream _lock;
-
-        public Seat(string user)
-        {
-            var sw = Stopwatch.StartNew();
-            while (true)
-            {
-                // .NET takes FileShare.None as flock(LOCK_EX).
-                try { _lock = new FileStream("/tmp/seat.lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); break; }
-                catch (IOException) when (sw.ElapsedMilliseconds < 60000) { Thread.Sleep(200); }
-            }
-            Show(user);
-        }
+        public Seat(string user) => Show(user);
 
         public void Show(string user) => Script("x11", user);
 
@@ -200,7 +188,7 @@ public class AgentServiceTests
             Assert.Equal(0, p.ExitCode);
         }
 
-        public void Dispose() { Script("stop"); _lock.Dispose(); }
+        public void Dispose() => Script("stop");
     }
 
     /// <summary>`ddclient-linux --service` with its state and logs in the test's folders.</summary>

@@ -190,6 +190,9 @@ internal static partial class AgentService
     /// <summary>Sends each helper its state when it differs from the last one it got.</summary>
     static void PushState()
     {
+        // Whether a yours helper is connected also changes with the screen; the hooks are in place
+        // before a helper hears it is yours.
+        UpdateHooks();
         Helper[] all;
         lock (s_helpers) all = s_helpers.ToArray();
         foreach (var h in all)
@@ -202,8 +205,6 @@ internal static partial class AgentService
                 Send(h, line);
             }
         }
-        // Whether a yours helper is connected also changes with the screen.
-        UpdateHooks();
     }
 
     /// <summary>The Accept box goes to a yours helper while one is connected; otherwise the request
