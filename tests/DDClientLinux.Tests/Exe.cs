@@ -30,3 +30,20 @@ internal static class Exe
 
     public static (int Code, string Out) Run(params string[] args) => Run(Info(args));
 }
+
+/// <summary>The test's X display.</summary>
+internal static class Display
+{
+    /// <summary>Paints the whole root window one colour (imagemagick's display), so a picture of the
+    /// display can be checked against it.</summary>
+    public static void Paint(string colour)
+    {
+        var png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"paint-{Guid.NewGuid():N}.png");
+        try
+        {
+            Process.Start("convert", $"-size 1280x800 xc:{colour} {png}")!.WaitForExit();
+            Process.Start("display", $"-window root {png}")!.WaitForExit();
+        }
+        finally { File.Delete(png); }
+    }
+}
