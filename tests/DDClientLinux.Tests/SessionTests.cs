@@ -106,7 +106,10 @@ public class SessionTests
         // One monitor on Xvfb: there is nothing to choose, so the whole screen stays.
         op.Send("RC_MONITOR_SET|1"); op.Send("RC_MONITOR_NEXT");
         op.Send("RC_NOT_A_COMMAND|1"); op.Send("RC_NOT_A_COMMAND|2");
-        Assert.True(Wait(() => op.Has("JPEG quality 40..90") && op.Has("RC_TARGET_FPS — 60 fps") && op.Has("RC_MONITOR_SET|1")));
+        op.Send("RC_CAPS|PUNCH=203.0.113.5:4000|MUX=1");
+        Assert.True(Wait(() => op.Has("JPEG quality 40..90") && op.Has("RC_TARGET_FPS — 60 fps") && op.Has("RC_MONITOR_SET|1")
+            && op.Has("[CAPS] Operator declared punch endpoint 203.0.113.5:4000, a multiplexed lane.")));
+        Assert.True(DirectChannels.OperatorPunch == "203.0.113.5:4000" && DirectChannels.OperatorOffersMux && DirectChannels.PunchAnswerSender is not null);
         Assert.Contains(op.Lines, l => l.Contains("tile→full at 30") && l.Contains("full→tile at 5"));
         Assert.Contains(op.Lines, l => l.Contains("tile→full at 98") && l.Contains("full→tile at 58"));
         Assert.Single(op.Lines, l => l.Contains("'RC_NOT_A_COMMAND' is not built"));
