@@ -14,11 +14,10 @@ uid=$(id -u "$user")
 rt=/run/user/$uid
 state=/run/priviren-rc-wayland-$user
 
-as_user() {
-  setpriv --reuid="$uid" --regid="$(id -g "$user")" --init-groups \
-    env -i PATH=/usr/local/bin:/usr/bin:/bin HOME="$(getent passwd "$user" | cut -d: -f6)" USER="$user" \
-    XDG_RUNTIME_DIR="$rt" DBUS_SESSION_BUS_ADDRESS="unix:path=$rt/bus" LANG=C.UTF-8 "$@"
-}
+# A plain command (not a function), so that "$!" is the program itself.
+as_user=(setpriv --reuid="$uid" --regid="$(id -g "$user")" --init-groups
+  env -i PATH=/usr/local/bin:/usr/bin:/bin HOME="$(getent passwd "$user" | cut -d: -f6)" USER="$user"
+  XDG_RUNTIME_DIR="$rt" DBUS_SESSION_BUS_ADDRESS="unix:path=$rt/bus" LANG=C.UTF-8)
 
 stop() {
   for p in mutter wireplumber pipewire bus; do
@@ -34,16 +33,19 @@ stop() {
 case "${2:-}" in
   start)
     stop
+    # The desktop outlives this script, so it must not keep the caller's descriptors (such as
+    # the seat lock of flock) open; bash's own script descriptor 255 closes on exec.
+    for fd in /proc/$$/fd/*; do fd=${fd##*/}; if [ "$fd" -gt 2 ] && [ "$fd" != 255 ]; then eval "exec $fd>&-"; fi; done
     mkdir -p "$state" "$rt"
     chown "$user:" "$rt"; chmod 700 "$rt"
-    as_user dbus-daemon --session --address="unix:path=$rt/bus" --fork --print-pid >"$state/bus.pid"
-    as_user pipewire >"$state/pipewire.log" 2>&1 & echo $! >"$state/pipewire.pid"
-    as_user wireplumber >"$state/wireplumber.log" 2>&1 & echo $! >"$state/wireplumber.pid"
-    as_user mutter --headless --virtual-monitor 800x600 --wayland --no-x11 >"$state/mutter.log" 2>&1 &
+    "${as_user[@]}" dbus-daemon --session --address="unix:path=$rt/bus" --fork --print-pid >"$state/bus.pid"
+    "${as_user[@]}" pipewire >"$state/pipewire.log" 2>&1 & echo $! >"$state/pipewire.pid"
+    "${as_user[@]}" wireplumber >"$state/wireplumber.log" 2>&1 & echo $! >"$state/wireplumber.pid"
+    "${as_user[@]}" mutter --headless --virtual-monitor 800x600 --wayland --no-x11 >"$state/mutter.log" 2>&1 &
     echo $! >"$state/mutter.pid"
     # Up once mutter offers screen sharing on the bus and PipeWire's socket is there.
     for _ in $(seq 100); do
-      if [ -S "$rt/pipewire-0" ] && as_user dbus-send --session --print-reply --dest=org.freedesktop.DBus /org/freedesktop/DBus \
+      if [ -S "$rt/pipewire-0" ] && "${as_user[@]}" dbus-send --session --print-reply --dest=org.freedesktop.DBus /org/freedesktop/DBus \
            org.freedesktop.DBus.NameHasOwner string:org.gnome.Mutter.ScreenCast 2>/dev/null | grep -q true; then
         "$here/seat.sh" wayland "$user"
         echo "XDG_RUNTIME_DIR=$rt WAYLAND_DISPLAY=wayland-0"

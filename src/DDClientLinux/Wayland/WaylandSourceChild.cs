@@ -22,7 +22,7 @@ internal static class WaylandSourceChild
 
     public static int Run()
     {
-        try { return Share().GetAwaiter().GetResult(); }
+        try { return Share(); }
         catch (Exception e)
         {
             Say("cannot share the desktop: " + (e is DBusErrorReplyException d ? d.ErrorName + ": " + d.Message : e.Message));
@@ -32,33 +32,37 @@ internal static class WaylandSourceChild
 
     static void Say(string line) => Console.Error.WriteLine(line);
 
-    static async Task<int> Share()
+    /// <summary>
+    /// Runs on the main thread throughout, because gst-launch-1.0 is told to die with the thread
+    /// that started it.
+    /// </summary>
+    static int Share()
     {
         string address = DBusAddress.Session ?? throw new InvalidOperationException("no session bus (DBUS_SESSION_BUS_ADDRESS is not set)");
         using var bus = new DBusConnection(address);
-        await bus.ConnectAsync();
+        bus.ConnectAsync().GetAwaiter().GetResult();
 
         // The remote-desktop session carries the input; the screen cast linked to it carries the
         // pictures, and its stream is what absolute pointer positions are given against.
-        string rd = await CallForPath(bus, RdName, "/org/gnome/Mutter/RemoteDesktop", RdName, "CreateSession", "", null);
-        string id = (await GetProperty(bus, RdName, rd, RdSession, "SessionId")).GetString();
-        string sc = await CallForPath(bus, ScName, "/org/gnome/Mutter/ScreenCast", ScName, "CreateSession", "a{sv}",
-            (ref MessageWriter w) => w.WriteDictionary(new Dictionary<string, VariantValue> { ["remote-desktop-session-id"] = id }));
+        string rd = CallForPath(bus, RdName, "/org/gnome/Mutter/RemoteDesktop", RdName, "CreateSession", "", null).GetAwaiter().GetResult();
+        string id = GetProperty(bus, RdName, rd, RdSession, "SessionId").GetAwaiter().GetResult().GetString();
+        string sc = CallForPath(bus, ScName, "/org/gnome/Mutter/ScreenCast", ScName, "CreateSession", "a{sv}",
+            (ref MessageWriter w) => w.WriteDictionary(new Dictionary<string, VariantValue> { ["remote-desktop-session-id"] = id })).GetAwaiter().GetResult();
         // "" is the primary monitor: mutter's headless virtual monitor, or the real one.
-        string stream = await CallForPath(bus, ScName, sc, ScSession, "RecordMonitor", "sa{sv}",
-            (ref MessageWriter w) => { w.WriteString(""); w.WriteDictionary(new Dictionary<string, VariantValue>()); });
+        string stream = CallForPath(bus, ScName, sc, ScSession, "RecordMonitor", "sa{sv}",
+            (ref MessageWriter w) => { w.WriteString(""); w.WriteDictionary(new Dictionary<string, VariantValue>()); }).GetAwaiter().GetResult();
 
         var end = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var node = new TaskCompletionSource<uint>(TaskCreationOptions.RunContinuationsAsynchronously);
-        await bus.WatchSignalAsync(null, stream, ScStream, "PipeWireStreamAdded",
-            (m, _) => m.GetBodyReader().ReadUInt32(), (e, n) => { if (e is null) node.TrySetResult(n); }, null, false, ObserverFlags.None);
-        await bus.WatchSignalAsync(null, rd, RdSession, "Closed",
-            e => { if (e is null) end.TrySetResult("GNOME closed the screen-sharing session"); }, null, false, ObserverFlags.None);
+        bus.WatchSignalAsync(null, stream, ScStream, "PipeWireStreamAdded",
+            (m, _) => m.GetBodyReader().ReadUInt32(), (e, n) => { if (e is null) node.TrySetResult(n); }, null, false, ObserverFlags.None).GetAwaiter().GetResult();
+        bus.WatchSignalAsync(null, rd, RdSession, "Closed",
+            e => { if (e is null) end.TrySetResult("GNOME closed the screen-sharing session"); }, null, false, ObserverFlags.None).GetAwaiter().GetResult();
         // A linked screen cast is started through its remote-desktop session.
-        await Call(bus, RdName, rd, RdSession, "Start", "", null);
+        Call(bus, RdName, rd, RdSession, "Start", "", null).GetAwaiter().GetResult();
 
-        uint nodeId = await node.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        var size = (await GetProperty(bus, ScName, stream, ScStream, "Parameters")).GetDictionary<string, VariantValue>()["size"];
+        uint nodeId = node.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        var size = GetProperty(bus, ScName, stream, ScStream, "Parameters").GetAwaiter().GetResult().GetDictionary<string, VariantValue>()["size"];
         int width = size.GetItem(0).GetInt32(), height = size.GetItem(1).GetInt32();
         Say($"sharing the primary monitor, {width}x{height}, PipeWire node {nodeId}.");
 
@@ -68,18 +72,19 @@ internal static class WaylandSourceChild
         new Thread(() => TakeInput(bus, rd, stream, end)) { IsBackground = true, Name = "Input" }.Start();
         _ = bus.DisconnectedAsync().ContinueWith(_ => end.TrySetResult("the session bus went away"));
 
-        string why = await end.Task;
+        string why = end.Task.GetAwaiter().GetResult();
         Say("ending: " + why + ".");
         try { gst.Kill(); } catch { }
-        try { await Call(bus, RdName, rd, RdSession, "Stop", "", null).WaitAsync(TimeSpan.FromSeconds(2)); } catch { }
+        try { Call(bus, RdName, rd, RdSession, "Stop", "", null).Wait(TimeSpan.FromSeconds(2)); } catch { }
         return 0;
     }
 
     static Process StartPipeline(uint node, int width, int height)
     {
         // The caps pin the size that mutter announced, so every buffer is exactly one picture.
-        var psi = new ProcessStartInfo("gst-launch-1.0") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in $"-q pipewiresrc path={node} always-copy=true ! videoconvert ! video/x-raw,format=BGRx,width={width},height={height} ! fdsink fd=1".Split(' '))
+        // setpriv makes gst die with this helper, even when the helper is killed.
+        var psi = new ProcessStartInfo("setpriv") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var a in $"--pdeathsig KILL -- gst-launch-1.0 -q pipewiresrc path={node} always-copy=true ! videoconvert ! video/x-raw,format=BGRx,width={width},height={height} ! fdsink fd=1".Split(' '))
             psi.ArgumentList.Add(a);
         return Process.Start(psi) ?? throw new InvalidOperationException("gst-launch-1.0 did not start");
     }
