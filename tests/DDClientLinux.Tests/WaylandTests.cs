@@ -93,12 +93,12 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
             // The first motion only enters foot's surface; SGR pixel reports count from 1.
             src.Post("MM|10|10"); src.Post("MM|321|234");
             src.Post("MD|3"); src.Post("MU|3"); src.Post("MW|1");
-            // On this headless seat the first key of the new remote keyboard never reaches foot
-            // (a Shift or an 'a' alike), so a lone Shift goes first.
-            src.Post("KD|65505"); src.Post("KU|65505"); src.Post("KD|97"); src.Post("KU|97");
-            var want = new[] { "\e[<35;322;235M", "\e[<2;322;235M", "\e[<2;322;235m", "\e[<64;322;235M", "a" };
+            var want = new[] { "\e[<35;322;235M", "\e[<2;322;235M", "\e[<2;322;235m", "\e[<64;322;235M" };
             Assert.True(Wait(() => want.All(File.ReadAllText(_desk.Reports).Contains), 10000),
-                "mutter's pointer, right button, wheel up and key: " + File.ReadAllText(_desk.Reports).Replace("\e", "ESC") + string.Join("\n", Lines()));
+                "mutter's pointer, right button and wheel up: " + File.ReadAllText(_desk.Reports).Replace("\e", "ESC") + string.Join("\n", Lines()));
+            // This headless seat has no keyboard but the remote one, and foot is handed it only
+            // some keys after it appears, so the key is typed until it shows.
+            Assert.True(Wait(() => { src.Post("KD|97"); src.Post("KU|97"); return File.ReadAllText(_desk.Reports).Contains('a'); }, 10000), "the key");
             Assert.Single(Lines(), l => l.Contains("malformed"));
         }
         finally { src.Release(); }
@@ -195,7 +195,7 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
     static bool Wait(Func<bool> ok, int ms)
     {
         var sw = Stopwatch.StartNew();
-        while (!ok()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(50); }
+        while (!ok()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(200); }
         return true;
     }
 }
