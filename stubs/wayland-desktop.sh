@@ -3,7 +3,7 @@
 # PipeWire and WirePlumber, and mutter as the Wayland compositor — all Debian's real programs;
 # mutter itself is real, headless, with one 800x600 virtual monitor. Then stubs/seat.sh says on
 # the seat that USER is signed in to a Wayland desktop.
-#   stubs/wayland-desktop.sh USER start   (needs mutter pipewire wireplumber dbus-daemon)
+#   stubs/wayland-desktop.sh USER start   (needs mutter pipewire pipewire-bin wireplumber dbus-daemon)
 #   stubs/wayland-desktop.sh USER stop    also takes the seat records down
 # Clients reach the desktop with XDG_RUNTIME_DIR=/run/user/<uid> WAYLAND_DISPLAY=wayland-0.
 set -euo pipefail
@@ -43,10 +43,12 @@ case "${2:-}" in
     "${as_user[@]}" wireplumber >"$state/wireplumber.log" 2>&1 & echo $! >"$state/wireplumber.pid"
     "${as_user[@]}" mutter --headless --virtual-monitor 800x600 --wayland --no-x11 >"$state/mutter.log" 2>&1 &
     echo $! >"$state/mutter.pid"
-    # Up once mutter offers screen sharing on the bus and PipeWire's socket is there.
+    # Up once mutter offers screen sharing on the bus and WirePlumber, which links the screen
+    # cast's stream to its reader, has its policy in PipeWire.
     for _ in $(seq 100); do
-      if [ -S "$rt/pipewire-0" ] && "${as_user[@]}" dbus-send --session --print-reply --dest=org.freedesktop.DBus /org/freedesktop/DBus \
-           org.freedesktop.DBus.NameHasOwner string:org.gnome.Mutter.ScreenCast 2>/dev/null | grep -q true; then
+      if "${as_user[@]}" dbus-send --session --print-reply --dest=org.freedesktop.DBus /org/freedesktop/DBus \
+           org.freedesktop.DBus.NameHasOwner string:org.gnome.Mutter.ScreenCast 2>/dev/null | grep -q true &&
+         "${as_user[@]}" pw-cli ls Client 2>/dev/null | grep -q 'WirePlumber \[export\]'; then
         "$here/seat.sh" wayland "$user"
         echo "XDG_RUNTIME_DIR=$rt WAYLAND_DISPLAY=wayland-0"
         exit 0
