@@ -20,12 +20,13 @@ as_user=(setpriv --reuid="$uid" --regid="$(id -g "$user")" --init-groups
   XDG_RUNTIME_DIR="$rt" DBUS_SESSION_BUS_ADDRESS="unix:path=$rt/bus" LANG=C.UTF-8)
 
 stop() {
-  for p in mutter wireplumber pipewire bus; do
-    [ -f "$state/$p.pid" ] && kill "$(cat "$state/$p.pid")" 2>/dev/null || true
-  done
+  # One at a time, mutter first while its bus is still there; what does not end in 3 s is killed.
   for p in mutter wireplumber pipewire bus; do
     [ -f "$state/$p.pid" ] || continue
-    for _ in $(seq 30); do kill -0 "$(cat "$state/$p.pid")" 2>/dev/null || break; sleep 0.1; done
+    pid=$(cat "$state/$p.pid")
+    kill "$pid" 2>/dev/null || continue
+    for _ in $(seq 30); do kill -0 "$pid" 2>/dev/null || break; sleep 0.1; done
+    kill -9 "$pid" 2>/dev/null || true
   done
   rm -rf "$state" "$rt"
 }

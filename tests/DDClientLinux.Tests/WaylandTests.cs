@@ -90,14 +90,14 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
             }, 10000), "foot's picture in the frames");
 
             foreach (var bad in new[] { "MM|1", "MD|9", "ZZ" }) src.Post(bad);
-            // The first motion only enters foot's surface; SGR pixel reports count from 1.
-            src.Post("MM|10|10"); src.Post("MM|321|234");
+            // foot is handed the remote pointer and keyboard only some events after they appear
+            // on this headless seat, which has no others; so each is repeated until it shows.
+            // SGR pixel reports count from 1.
+            Assert.True(Wait(() => { src.Post("MM|320|233"); src.Post("MM|321|234"); return File.ReadAllText(_desk.Reports).Contains("\e[<35;322;235M"); }, 10000), "mutter's pointer");
             src.Post("MD|3"); src.Post("MU|3"); src.Post("MW|1");
-            var want = new[] { "\e[<35;322;235M", "\e[<2;322;235M", "\e[<2;322;235m", "\e[<64;322;235M" };
-            Assert.True(Wait(() => want.All(File.ReadAllText(_desk.Reports).Contains), 10000),
-                "mutter's pointer, right button and wheel up: " + File.ReadAllText(_desk.Reports).Replace("\e", "ESC") + string.Join("\n", Lines()));
-            // This headless seat has no keyboard but the remote one, and foot is handed it only
-            // some keys after it appears, so the key is typed until it shows.
+            var want = new[] { "\e[<2;322;235M", "\e[<2;322;235m", "\e[<64;322;235M" };
+            Assert.True(Wait(() => want.All(File.ReadAllText(_desk.Reports).Contains), 5000),
+                "right button and wheel up: " + File.ReadAllText(_desk.Reports).Replace("\e", "ESC"));
             Assert.True(Wait(() => { src.Post("KD|97"); src.Post("KU|97"); return File.ReadAllText(_desk.Reports).Contains('a'); }, 10000), "the key");
             Assert.Single(Lines(), l => l.Contains("malformed"));
         }

@@ -15,10 +15,10 @@ namespace PriviRen.RC.DDClientLinux.Wayland;
 internal static class WaylandSourceChild
 {
     const string RdName = "org.gnome.Mutter.RemoteDesktop", ScName = "org.gnome.Mutter.ScreenCast";
+    const string RdSession = RdName + ".Session", ScSession = ScName + ".Session", ScStream = ScName + ".Stream";
+
     /// <summary>Writes a call's arguments; the writer is a ref struct, so it is passed by reference.</summary>
     delegate void Args(ref MessageWriter w);
-
-    const string RdSession = RdName + ".Session", ScSession = ScName + ".Session", ScStream = ScName + ".Stream";
 
     public static int Run()
     {
@@ -61,7 +61,8 @@ internal static class WaylandSourceChild
         // A linked screen cast is started through its remote-desktop session.
         Call(bus, RdName, rd, RdSession, "Start", "", null).GetAwaiter().GetResult();
 
-        uint nodeId = node.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        if (!node.Task.Wait(TimeSpan.FromSeconds(10))) throw new TimeoutException("mutter announced no PipeWire stream within 10 s");
+        uint nodeId = node.Task.Result;
         var size = GetProperty(bus, ScName, stream, ScStream, "Parameters").GetAwaiter().GetResult().GetDictionary<string, VariantValue>()["size"];
         int width = size.GetItem(0).GetInt32(), height = size.GetItem(1).GetInt32();
         Say($"sharing the primary monitor, {width}x{height}, PipeWire node {nodeId}.");
@@ -122,7 +123,7 @@ internal static class WaylandSourceChild
             var call = Parse(line, stream, out string method, out string sig);
             if (call is null)
             {
-                if (!saidMalformed) { saidMalformed = true; Say($"dropped a malformed input message \"{line}\" (later ones are dropped quietly)."); }
+                if (!saidMalformed) { saidMalformed = true; Say($"⚠ A malformed input message was dropped: '{line}' (later ones are dropped quietly)."); }
                 continue;
             }
             try { Call(bus, RdName, rd, RdSession, method, sig, call).GetAwaiter().GetResult(); }
