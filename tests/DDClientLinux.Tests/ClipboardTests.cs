@@ -43,6 +43,12 @@ public class ClipboardTests
         var xclips = new List<Process>();
         try
         {
+            // Set twice: neither comes back, and neither stops the next copies from arriving.
+            clip.SetText("this side's own copy");
+            clip.SetText("this side's own copy");
+            Assert.Equal("this side's own copy", Eventually(() => XclipOut(), "this side's own copy"));
+            Thread.Sleep(400);
+
             var text = "copié ailleurs — 中文";
             xclips.Add(XclipIn(text));
             WaitFor(got, text, 1);
@@ -53,10 +59,6 @@ public class ClipboardTests
             var big = string.Concat(Enumerable.Repeat("ü漢x", 500 * 1024));
             xclips.Add(XclipIn(big));
             WaitFor(got, big, 1);
-
-            clip.SetText("this side's own copy");
-            Assert.Equal("this side's own copy", Eventually(() => XclipOut(), "this side's own copy"));
-            Thread.Sleep(400);
             lock (got) Assert.DoesNotContain("this side's own copy", got);
         }
         finally
@@ -130,9 +132,9 @@ public class ClipboardTests
         var psi = new ProcessStartInfo("xclip", $"-o -selection clipboard -t {target}")
         { RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
         using var p = Process.Start(psi)!;
-        var err = p.StandardError.ReadToEndAsync();
-        var output = p.StandardOutput.ReadToEnd();
-        if (!p.WaitForExit(10000)) { p.Kill(); throw new TimeoutException("xclip -o did not end"); }
-        return output;
+        p.StandardError.ReadToEndAsync();
+        var output = p.StandardOutput.ReadToEndAsync();
+        if (!p.WaitForExit(5000)) { p.Kill(); throw new TimeoutException("xclip -o did not end"); }
+        return output.Result;
     }
 }
