@@ -97,7 +97,7 @@ public class AgentServiceTests
         Assert.False(s.PasswordSet);
         Assert.False(svc.P.HasExited);
 
-        using (var kill = Process.Start("kill", ["-TERM", svc.P.Id.ToString()])) kill.WaitForExit();
+        using (var kill = Process.Start("bash", ["-c", "kill -TERM " + svc.P.Id])) kill.WaitForExit();
         Assert.True(svc.P.WaitForExit(10000));
         Assert.Equal(0, svc.P.ExitCode);
         Assert.Contains("[SERVICE] Stopping", svc.Out);
