@@ -30,7 +30,8 @@ internal static partial class AgentService
 
     static readonly List<Helper> s_helpers = [];
     static Action<string> s_log = _ => { };
-    static ManualResetEventSlim s_stop = new();
+    /// <summary>Set once: the service runs once a process.</summary>
+    static readonly ManualResetEventSlim s_stop = new();
     static volatile string s_id = "";
 
     static readonly Action<string, Dictionary<string, string>> s_ask = (_, fields) => ToYours(new UiMessage { T = "consent", Fields = fields });
@@ -39,10 +40,11 @@ internal static partial class AgentService
     public static int Run(Func<string, Action<string>> startCore)
     {
         var log = s_log = startCore("service");
-        s_stop = new ManualResetEventSlim();
         LiveDisplay.Start(log);
-        DDMMSConnection.IdAssigned += id => { s_id = id; PushState(); };
-        HeadlessContext.TempCodeChanged += _ => PushState();
+        Action<string> onId = id => { s_id = id; PushState(); };
+        Action<string> onCode = _ => PushState();
+        DDMMSConnection.IdAssigned += onId;
+        HeadlessContext.TempCodeChanged += onCode;
 
         // Cancelling keeps the runtime from ending the process at once, so the steps below still run.
         using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, ctx => { ctx.Cancel = true; s_stop.Set(); });
@@ -56,6 +58,8 @@ internal static partial class AgentService
 
         s_stop.Wait();
         log("[SERVICE] Stopping — ending any session and disconnecting from the broker.");
+        DDMMSConnection.IdAssigned -= onId;
+        HeadlessContext.TempCodeChanged -= onCode;
         listener.Dispose();
         try { File.Delete(SocketPath); } catch (IOException) { }
         lock (s_helpers) { foreach (var h in s_helpers) h.Socket.Dispose(); s_helpers.Clear(); }
