@@ -48,8 +48,8 @@ internal static class TransferEngine
     /// saved files' paths, or null with the reason given to <paramref name="onStopped"/>.
     /// </summary>
     public static async Task<List<string>?> ReceiveAsync(Stream rx, Stream tx, string saveDir,
-        object? a4, Action<string> log, CancellationToken ct,
         // a4, a7…a13, a18, a21, a22, a24…a26, a28: the other agents' callers use these.
+        object? a4, Action<string> log, CancellationToken ct,
         object? a7, object? a8, object? a9, object? a10, object? a11, object? a12, object? a13,
         Func<int, string, string?>? refusal, Func<string, int, string>? resolveRoot, long minFreeBytes,
         Func<bool>? alive, object? a18, Action? onPeerAbort, Action<string>? onStopped, object? a21, object? a22,
@@ -174,9 +174,9 @@ internal static class TransferEngine
     /// True once the receiver says everything is saved.
     /// </summary>
     public static async Task<bool> SendAsync(Stream tx, Stream rx, TransferSpool files,
+        // a4, a9…a23, a25, a27…a29: the other agents' callers use these.
         object? a4, Action<string> log, CancellationToken ct,
         string? token, int senderFlags, bool a9, bool a10, object? a11, object? a12, object? a13, object? a14,
-        // a4, a9…a23, a25, a27…a29: the other agents' callers use these.
         bool a15, bool a16, object? a17, object? a18, long a19, long a20, object? a21, object? a22, object? a23,
         int xferId, bool a25, Func<long>? queuedBytes, TransferSpool? a27, object? a28, object? a29)
     {
