@@ -1,11 +1,16 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using DDClient;
+using PriviRen.RC.DDClientLinux.Session;
 using PriviRen.RC.DDClientLinux.Xfer;
 using PriviRen.RC.Fs;
+using PriviRen.RC.Shared;
 using PriviRen.RC.Transfer;
 using PriviRen.RC.Transport;
+using PriviRen.RC.Wire;
 
 namespace DDClientLinux.Tests;
 
@@ -13,13 +18,15 @@ namespace DDClientLinux.Tests;
 /// The agent's file transfers over a loopback session: LinuxFileTransfers on one end, the operator
 /// played on the other with the same engine, packets framed as the session frames them.
 /// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("linux")]
 public sealed class FileTransferTests : IDisposable
 {
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     readonly string _root = Directory.CreateTempSubdirectory("xfer-").FullName;
     readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
     readonly string _home, _op;
-    readonly TcpClient _agent, _opc;
+    readonly TcpClient _agent;
+    TcpClient _opc;
     readonly object _opLock = new();
     readonly LinuxFileTransfers _files;
     readonly TransferSession _session;
@@ -57,6 +64,8 @@ public sealed class FileTransferTests : IDisposable
         _session.Dispose();
         _agent.Dispose();
         _opc.Dispose();
+        Until(() => !LinuxSession.IsActive);
+        HeadlessContext.SetLog(_ => { });
         Environment.SetEnvironmentVariable("HOME", _oldHome);
         Directory.Delete(_root, true);
     }
@@ -212,6 +221,44 @@ public sealed class FileTransferTests : IDisposable
         Assert.Null(await received.WaitAsync(Wait));
         Until(() => _log.Any(l => l.Contains("pull send stopped — the operator cancelled it")));
         Assert.False(File.Exists(Path.Combine(_op, "large/big.bin")));
+    }
+
+    [Fact]
+    public async Task UploadAndPullGoThroughARealSession()
+    {
+        // The agent's own session reads the packets now: type 10 to its transfers, RC_FS_ to its browser.
+        _files.Dispose();
+        _opc.Dispose();
+        Until(() => !LinuxSession.IsActive);
+        HeadlessContext.SetLog(_log.Enqueue);
+        using (var listener = new TcpListener(IPAddress.Loopback, 0))
+        {
+            listener.Start();
+            var token = BridgeHop.NewToken();
+            using var cts = new CancellationTokenSource(5000);
+            var accept = BridgeHop.AcceptWithTokenAsync(listener, token, cts.Token);
+            Assert.True(HeadlessContext.TryAcceptDDMMSBridge("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, token));
+            _opc = (await accept).Winner!;
+        }
+        var s = _opc.GetStream();
+        var nonce = RandomNumberGenerator.GetBytes(16);
+        s.Write(nonce);
+        var answer = new byte[32];
+        s.ReadExactly(answer);
+        Assert.Equal(LegacyLanAuth.Respond(nonce), answer);
+        Pump(s, (t, b) => { if (t == 10) _session.PushInbound(b); else if (t == 9) _commands.Add(Encoding.UTF8.GetString(b)); }, true);
+
+        Cmd("RC_FS_HELLO");
+        Assert.StartsWith("RC_FS_CAPS|2|7|", Expect("RC_FS_CAPS|"));
+        var sent = MakeFolder("viasession");
+        Assert.True(await Upload("sess", 0, sent));
+        AssertSame(sent, Path.Combine(_home, "Downloads/IXRORIO Remote/sess/viasession"));
+        var received = OperatorReceives();
+        Pull("ps", sent);
+        Assert.NotNull(await received.WaitAsync(Wait));
+        AssertSame(sent, Path.Combine(_op, "viasession"));
+        Cmd("RC_PEER_BYE");
+        Until(() => !LinuxSession.IsActive);
     }
 
     // --- The operator's end ---------------------------------------------------------------
