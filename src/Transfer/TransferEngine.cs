@@ -73,6 +73,7 @@ internal static class TransferEngine
                 else if (Environment.TickCount64 - Volatile.Read(ref heard[0]) >= IdleMs)
                 {
                     bool up;
+                    // A check that cannot answer counts as a link that is down.
                     try { up = alive?.Invoke() ?? true; } catch { up = false; }
                     if (up) Volatile.Write(ref heard[0], Environment.TickCount64);
                     else stop = $"the far end was silent for {IdleMs / 1000} s and the link is down";
@@ -198,7 +199,7 @@ internal static class TransferEngine
             Send(tx, MHello, w => { w.Write(senderFlags); w.Write(token ?? ""); });
             var buf = new byte[DataChunk];
             long total = 0;
-            int listed = -1;
+            int listed = -1, sent = 0;
             for (int i = 0; ; i++)
             {
                 await files.WaitForCountAsync(i + 1, ct).ConfigureAwait(false);
@@ -234,11 +235,12 @@ internal static class TransferEngine
                         total += n;
                     }
                 }
+                sent++;
             }
             if (files.WalkFailure is { } failure) throw new Stop("the files could not all be listed: " + failure, true);
-            Send(tx, MDone, w => { w.Write(files.Count); w.Write(total); });
+            Send(tx, MDone, w => { w.Write(sent); w.Write(total); });
             await Until(() => state.Done).ConfigureAwait(false);
-            log($"{tag} the far end saved {files.Count:N0} file(s), {total:N0} B.");
+            log($"{tag} the far end saved {sent:N0} file(s), {total:N0} B.");
             return true;
         }
         catch (Exception ex) when (ex is Stop or OperationCanceledException or IOException)
