@@ -194,7 +194,7 @@ public class SessionTests
     // ------------------------------------------------------------------------------------
 
     /// <summary>The operator's console: the hop's listener, the challenge, then packets.</summary>
-    sealed class Operator : IDisposable
+    internal sealed class Operator : IDisposable
     {
         readonly TcpClient _tcp;
         readonly NetworkStream _s;
@@ -328,7 +328,7 @@ public class SessionTests
         }
     }
 
-    static bool Near(SKColor c, uint rgb) =>
+    internal static bool Near(SKColor c, uint rgb) =>
         Math.Abs(c.Red - (int)(rgb >> 16 & 0xff)) <= 12 && Math.Abs(c.Green - (int)(rgb >> 8 & 0xff)) <= 12 && Math.Abs(c.Blue - (int)(rgb & 0xff)) <= 12;
 
     static bool Wait(Func<bool> ok, int ms = 3000)

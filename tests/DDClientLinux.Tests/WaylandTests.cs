@@ -105,6 +105,33 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
     }
 
     [Fact]
+    public void ASessionOnTheDesktopShowsMutterAndMovesItsPointer()
+    {
+        Seat();
+        // As the service starts: LiveDisplay reads the seat, the session follows what it publishes.
+        LiveDisplay.Start(Log);
+        try
+        {
+            Assert.Contains(Lines(), l => l.StartsWith($"[DISPLAY] The screen showing is user {_desk.Uid}'s Wayland desktop"));
+            using var op = SessionTests.Operator.Start();
+            op.Next(5, 15000);   // the helper's first picture can take a while
+            static bool Is(SkiaSharp.SKBitmap p, int x, int y, uint rgb) => SessionTests.Near(p.GetPixel(x, y), rgb);
+            op.Picture(p => p.Width == 800 && p.Height == 600 && Is(p, 2, 2, WaylandDesktop.Red) && Is(p, 400, 300, WaylandDesktop.Back)
+                && Is(p, 799, 599, WaylandDesktop.Back) && Enumerable.Range(0, 400).Any(x => Is(p, x, 2, WaylandDesktop.Green)));
+            Assert.True(Wait(() => { op.Send("MM|500|400"); op.Send("MM|501|401"); return File.ReadAllText(_desk.Reports).Contains("\e[<35;502;402M"); }, 10000), "mutter's pointer");
+            op.Send("RC_PEER_BYE");
+            Assert.True(op.EndsWithin(5000));
+            Assert.True(Wait(() => Helpers().Length == 0, 8000), "the helper ended with the session");
+        }
+        finally
+        {
+            // Start cannot be undone; the X11 session tests need sessions on $DISPLAY again.
+            Wait(() => !LinuxSession.IsActive, 10000);
+            typeof(LiveDisplay).GetProperty(nameof(LiveDisplay.Enabled))!.SetValue(null, false);
+        }
+    }
+
+    [Fact]
     public void PictureAndInputShareOneHelperThatEndsWithTheLastRelease()
     {
         var t = Seat();
