@@ -16,7 +16,8 @@ namespace DDClient;
 ///
 /// The protocol: one line per message, <c>VERB;Key=Value;…</c> in UTF-8, ended by '\n'. Ids,
 /// tokens, numbers and Base64 blobs go as they are; values marked (b64) are free text and go as
-/// the Base64 of their UTF-8, so a ';' or '=' inside them cannot split a field.
+/// the Base64 of their UTF-8, so a ';' or '=' inside them cannot split a field. The one plain
+/// text, Os, is OsLabel.Clean's line, which holds neither.
 ///
 /// Agent → broker
 ///   HELLO;Machine=;Key=;Versions=(b64);Os=;DirectLane=0|1;TempPw=0|1;TempPwLength=;TempPwSet=;
@@ -298,7 +299,8 @@ internal static class DDMMSConnection
                 HeadlessContext.OnLogRequest(V("Request"), V("Note"));
                 break;
             case "COMPANY-RENAMED":
-                log($"{Tag} {HeadlessContext.RenameTrustedCompany(V("From"), V("To"), Text("Name"))}");
+                // The store's sentence carries its own tag.
+                log(HeadlessContext.RenameTrustedCompany(V("From"), V("To"), Text("Name")));
                 break;
             case "SESSION-ENDED":
                 log($"{Tag} The far side ended the session.");
