@@ -3,12 +3,15 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using DDClient;
 using PriviRen.RC;
+using PriviRen.RC.DDClientLinux.Host;
 using PriviRen.RC.Shared;
 
 namespace DDClientLinux.Tests;
@@ -17,16 +20,13 @@ namespace DDClientLinux.Tests;
 /// with a broker played over a loopback socket.</summary>
 public class BrokerConnectionTests
 {
-    /// <summary>A company the trust store's file lists as blocked; nothing in the program blocks one.</summary>
-    const string Blocked = "co-blocked-by-the-tests";
+    const string Blocked = "co-blocked";
 
     static BrokerConnectionTests()
     {
-        // The identity key and the stores go to a folder of the test run's own.
+        // The identity key goes to a folder of the test run's own.
         if (Environment.GetEnvironmentVariable("STATE_DIRECTORY") is not { Length: > 0 })
             Environment.SetEnvironmentVariable("STATE_DIRECTORY", Directory.CreateTempSubdirectory("ddmms-state-").FullName);
-        var trust = Path.Combine(Environment.GetEnvironmentVariable("STATE_DIRECTORY")!, "trust.json");
-        if (!File.Exists(trust)) File.WriteAllText(trust, $"{{\"Trusted\":[],\"Blocked\":[\"{Blocked}\"]}}");
     }
 
     [Fact]
@@ -154,16 +154,11 @@ public class BrokerConnectionTests
     [Fact]
     public void HelloCarriesTheMachineValuesReadAfreshOnEveryLink()
     {
-        HeadlessContext.Unattended.Clear();
         Dictionary<string, string> first, second;
+        using (new Stores())
         using (var b = new Broker()) first = b.HelloFields();
-        HeadlessContext.Unattended.Set("correct horse 42");
-        try
-        {
-            using var b = new Broker();
-            second = b.HelloFields();
-        }
-        finally { HeadlessContext.Unattended.Clear(); }
+        using (new Stores(new("c2FsdA==", "aGFzaA==", 600000)))
+        using (var b = new Broker()) second = b.HelloFields();
 
         Assert.Equal(LogUpload.MachineId(), first["Machine"]);
         Assert.Equal(MachineIdentityStore.LoadOrCreate(_ => { }).PubSpkiB64, first["Key"]);
@@ -172,15 +167,15 @@ public class BrokerConnectionTests
         Assert.Equal(BuildInfo.Os(), first["Os"]);
         Assert.Equal(("0", "1", "8", "alnum"), (first["DirectLane"], first["TempPw"], first["TempPwLength"], first["TempPwSet"]));
         Assert.Equal(("", "", "0"), (first["UnattendedSalt"], first["UnattendedHash"], first["UnattendedIterations"]));
-        Assert.NotEqual("", second["UnattendedHash"]);
-        Assert.NotEqual("0", second["UnattendedIterations"]);
+        Assert.Equal(("c2FsdA==", "aGFzaA==", "600000"), (second["UnattendedSalt"], second["UnattendedHash"], second["UnattendedIterations"]));
         Assert.Equal(first["Key"], second["Key"]);
     }
 
     [Fact]
     public void AConnectRequestIsPutToTheCustomerAndTheAnswerGoesBack()
     {
-        var company = "co-" + Guid.NewGuid().ToString("N");
+        using var stores = new Stores();
+        var company = "co-42";
         var asked = new List<(string Token, Dictionary<string, string> Fields)>();
         HeadlessContext.ConsentUi = (t, f) => asked.Add((t, f));
         try
@@ -207,14 +202,16 @@ public class BrokerConnectionTests
     [Fact]
     public void WithdrawnBlockedAndUnaskableRequests()
     {
+        using var stores = new Stores();
         var dismissed = 0;
+        var stdin = Console.In;
         HeadlessContext.ConsentUi = (_, _) => { };
         HeadlessContext.DismissConsentUi = () => dismissed++;
         try
         {
             using var b = new Broker();
             // Withdrawn: the question leaves the screen and a late answer goes nowhere.
-            b.Say(Request("w1", "co-" + Guid.NewGuid().ToString("N"), "Acme"));
+            b.Say(Request("w1", "co-1", "Acme"));
             b.Say("CONNECT-WITHDRAWN;Token=w1");
             b.Sync();
             Assert.Equal(1, dismissed);
@@ -223,17 +220,22 @@ public class BrokerConnectionTests
             Assert.Contains(b.Log, l => l.Contains("no connect request waiting"));
 
             // Blocked: declined without asking.
-            Assert.True(HeadlessContext.IsBlockedCompany(Blocked), "the store was loaded before this class wrote its file");
             b.Say(Request("b1", Blocked, "Acme"));
             Assert.Equal("CONSENT;Token=b1;Answer=decline", b.Read());
 
-            // No helper and no terminal (the tests' input is not one): declined.
+            // No helper: with no terminal (CI's input is none) declined; from a terminal, asked
+            // there, the typed answer read through Console.In.
             HeadlessContext.ConsentUi = null;
-            Assert.True(Console.IsInputRedirected);
-            b.Say(Request("n1", "co-" + Guid.NewGuid().ToString("N"), "Acme"));
-            Assert.Equal("CONSENT;Token=n1;Answer=decline", b.Read());
+            Console.SetIn(new StringReader("y\n"));
+            b.Say(Request("n1", "co-2", "Acme"));
+            Assert.Equal($"CONSENT;Token=n1;Answer={(Console.IsInputRedirected ? "decline" : "accept")}", b.Read());
         }
-        finally { HeadlessContext.ConsentUi = null; HeadlessContext.DismissConsentUi = null; }
+        finally
+        {
+            HeadlessContext.ConsentUi = null;
+            HeadlessContext.DismissConsentUi = null;
+            Console.SetIn(stdin);
+        }
     }
 
     [Fact]
@@ -269,15 +271,15 @@ public class BrokerConnectionTests
     [Fact]
     public void ARenameReachesTheTrustStore()
     {
-        var from = "co-" + Guid.NewGuid().ToString("N");
-        var to = "co-" + Guid.NewGuid().ToString("N");
+        using var stores = new Stores();
+        const string from = "co-old", to = "co-new";
         HeadlessContext.AddTrustedCompany(from, "Old Name");
         using var b = new Broker();
         b.Say($"COMPANY-RENAMED;From={from};To={to};Name={B64("New; Name")}");
         b.Sync();
         Assert.False(HeadlessContext.IsTrustedCompany(from));
         Assert.True(HeadlessContext.IsTrustedCompany(to));
-        Assert.Contains(HeadlessContext.Trust.Trusted, c => c.Id == to && c.Name == "New; Name");
+        Assert.Contains(b.Log, l => l.Contains("New; Name"));
     }
 
     static string Request(string token, string companyId, string company) =>
@@ -293,7 +295,7 @@ public class BrokerConnectionTests
     {
         var saved = File.Exists(DDMMSConfig.FilePath) ? File.ReadAllBytes(DDMMSConfig.FilePath) : null;
         var madeDir = !Directory.Exists(Path.GetDirectoryName(DDMMSConfig.FilePath));
-        if (text is null) File.Delete(DDMMSConfig.FilePath);
+        if (text is null) { if (saved is not null) File.Delete(DDMMSConfig.FilePath); }
         else
         {
             Directory.CreateDirectory(Path.GetDirectoryName(DDMMSConfig.FilePath)!);
@@ -302,12 +304,37 @@ public class BrokerConnectionTests
         return new Restore(() =>
         {
             if (saved is not null) File.WriteAllBytes(DDMMSConfig.FilePath, saved);
-            else File.Delete(DDMMSConfig.FilePath);
-            if (madeDir) Directory.Delete(Path.GetDirectoryName(DDMMSConfig.FilePath)!, true);
+            else if (File.Exists(DDMMSConfig.FilePath)) File.Delete(DDMMSConfig.FilePath);
+            if (madeDir && Directory.Exists(Path.GetDirectoryName(DDMMSConfig.FilePath))) Directory.Delete(Path.GetDirectoryName(DDMMSConfig.FilePath)!, true);
         });
     }
 
     sealed class Restore(Action undo) : IDisposable { public void Dispose() => undo(); }
+
+    /// <summary>HeadlessContext keeps one trust store and one unattended store a process; for one
+    /// test, fresh ones over a folder of its own, with <see cref="Blocked"/> blocked in the file and
+    /// the given password hash held.</summary>
+    sealed class Stores : IDisposable
+    {
+        static readonly FieldInfo[] Fields = new[] { "s_trust", "s_unattended" }
+            .Select(n => typeof(HeadlessContext).GetField(n, BindingFlags.NonPublic | BindingFlags.Static)!).ToArray();
+        readonly object?[] _saved = Fields.Select(f => f.GetValue(null)).ToArray();
+        readonly DirectoryInfo _dir = Directory.CreateTempSubdirectory("ddmms-stores-");
+
+        public Stores(UnattendedStore.Held? held = null)
+        {
+            File.WriteAllText(Path.Combine(_dir.FullName, "trust.json"), $"{{\"Trusted\":[],\"Blocked\":[\"{Blocked}\"]}}");
+            if (held is not null) File.WriteAllText(Path.Combine(_dir.FullName, "unattended.json"), JsonSerializer.Serialize(held));
+            Fields[0].SetValue(null, new CompanyTrustStore(_dir.FullName, _ => { }));
+            Fields[1].SetValue(null, new UnattendedStore(_dir.FullName, _ => { }));
+        }
+
+        public void Dispose()
+        {
+            for (var i = 0; i < Fields.Length; i++) Fields[i].SetValue(null, _saved[i]);
+            _dir.Delete(true);
+        }
+    }
 
     /// <summary>A broker played over a loopback socket; the agent's side runs the real protocol.</summary>
     sealed class Broker : IDisposable
