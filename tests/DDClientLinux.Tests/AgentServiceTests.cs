@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -103,29 +102,43 @@ public class AgentServiceTests
         Assert.Contains("[SERVICE] Stopping", svc.Out);
     }
 
-    /// <summary>In this process, so the test can put a request through HeadlessContext as the broker
-    /// connection would, and hold a session open.</summary>
+    /// <summary>In this process, so the test can play the broker behind the TLS layer (the pins stay
+    /// on the real link) and hold a session open.</summary>
     [Fact]
-    public async Task ConsentGoesToTheDesktopsUserHelper()
+    public async Task ABrokersRequestReachesTheDesktopsUserAndTheAnswerGoesBack()
     {
-        using var dirs = new Dirs();
-        Environment.SetEnvironmentVariable("STATE_DIRECTORY", dirs.State);
+        // HeadlessContext's stores and the identity key load once a process, from a folder of the run's own.
+        if (Environment.GetEnvironmentVariable("STATE_DIRECTORY") is not { Length: > 0 })
+            Environment.SetEnvironmentVariable("STATE_DIRECTORY", Directory.CreateTempSubdirectory("rc-state").FullName);
         using var seat = new Seat("root");
-        var lines = new ConcurrentQueue<string>();
-        void Log(string l) => lines.Enqueue(l);
+        void Log(string l) { }
         var run = Task.Run(() => AgentService.Run(_ => { HeadlessContext.SetLog(Log); return Log; }));
+        var company = "co-" + Guid.NewGuid().ToString("N");
+        var password = HeadlessContext.Unattended.Current;
         try
         {
             using (var c = new Client())
             {
-                Assert.True(c.Next("state").Yours);
-                Assert.NotNull(HeadlessContext.ConsentUi);
-                HeadlessContext.HoldConsentRequest("token", new() { ["COMPANY"] = "Acme", ["COMPANYID"] = "c-9" });
-                Assert.Equal("Acme", c.Next("consent").Fields!["COMPANY"]);
-                HeadlessContext.DismissRcRequestOnTray();
-                c.Next("consent-close");
-                c.Send(new UiMessage { T = "consent-answer", Result = "decline", Trust = false });
-                Until(() => lines.Contains("[SERVICE] The customer answered the Accept box: decline."));
+                Assert.False(c.Next("state").Connected);
+                using (var b = new Broker(Log))
+                {
+                    b.Say("WELCOME;Id=123456789");
+                    b.Say("TEMP-CODE;Code=AB12CD34");
+                    var s = c.Next("state", m => m.Connected == true && m.Id == "123456789" && m.Code == "AB12CD34");
+                    Assert.DoesNotContain(s.Trusted!, t => t.Id == company);
+
+                    b.Say(Request("t1", company));
+                    Assert.Equal("Acme", c.Next("consent").Fields!["COMPANY"]);
+                    b.Say("CONNECT-WITHDRAWN;Token=t1");
+                    c.Next("consent-close");
+
+                    b.Say(Request("t2", company));
+                    c.Next("consent");
+                    c.Send(new UiMessage { T = "consent-answer", Result = "accept", Trust = true });
+                    Assert.Equal("CONSENT;Token=t2;Answer=accept", b.Read());
+                    c.Next("state", m => m.Trusted!.Any(t => t.Id == company && t.Name == "Acme"));
+                }
+                c.Next("state", m => m.Connected == false);
 
                 // A session is live from the moment it starts; the password is locked until it ends.
                 var viewer = new TcpListener(IPAddress.Loopback, 0);
@@ -140,7 +153,7 @@ public class AgentServiceTests
                 }
                 finally { viewer.Stop(); }
                 Until(() => !LinuxSession.IsActive);
-                Assert.Null(HeadlessContext.Unattended.Current);
+                Assert.Equal(password, HeadlessContext.Unattended.Current);
             }
             // With no helper of the desktop's user left, a request falls to the terminal or is declined.
             Until(() => HeadlessContext.ConsentUi is null && HeadlessContext.DismissConsentUi is null);
@@ -149,9 +162,48 @@ public class AgentServiceTests
         {
             using (var c = new Client()) c.Send(new UiMessage { T = "exit" });
             await run.WaitAsync(TimeSpan.FromSeconds(10));
-            Environment.SetEnvironmentVariable("STATE_DIRECTORY", null);
+            HeadlessContext.Trust.Remove(company);
         }
         Assert.Equal(0, await run);
+    }
+
+    static string Request(string token, string companyId) =>
+        $"CONNECT-REQUEST;Token={token};COMPANY={B64("Acme")};COMPANYID={B64(companyId)};STARS={B64("4")}";
+
+    static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+
+    /// <summary>The broker's end of a loopback link; the agent's end runs the real protocol.</summary>
+    sealed class Broker : IDisposable
+    {
+        readonly TcpClient _agent = new(), _broker;
+        readonly Thread _protocol;
+        readonly StreamReader _in;
+
+        public Broker(Action<string> log)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            _agent.Connect((IPEndPoint)l.LocalEndpoint);
+            _broker = l.AcceptTcpClient();
+            l.Stop();
+            _broker.ReceiveTimeout = 10000;
+            var stream = _agent.GetStream();
+            _protocol = new Thread(() => DDMMSConnection.RunProtocol(stream, log)) { IsBackground = true };
+            _protocol.Start();
+            _in = new StreamReader(_broker.GetStream(), Encoding.UTF8);
+            Assert.StartsWith("HELLO;", Read());
+        }
+
+        public void Say(string line) => _broker.GetStream().Write(Encoding.UTF8.GetBytes(line + "\n"));
+
+        public string Read() => _in.ReadLine() ?? throw new EndOfStreamException("the agent closed the link");
+
+        public void Dispose()
+        {
+            _broker.Dispose();
+            Assert.True(_protocol.Join(5000), "the protocol did not end with the link");
+            _agent.Dispose();
+        }
     }
 
     static void Until(Func<bool> ok)
