@@ -113,6 +113,7 @@ public class AgentServiceTests
         using var seat = new Seat("root");
         void Log(string l) { }
         var run = Task.Run(() => AgentService.Run(_ => { HeadlessContext.SetLog(Log); return Log; }));
+        LiveSeat.StartedByTheService();
         var company = "co-" + Guid.NewGuid().ToString("N");
         var password = HeadlessContext.Unattended.Current;
         try
@@ -163,6 +164,7 @@ public class AgentServiceTests
             using (var c = new Client()) c.Send(new UiMessage { T = "exit" });
             await run.WaitAsync(TimeSpan.FromSeconds(10));
             HeadlessContext.Trust.Remove(company);
+            LiveSeat.Off();
         }
         Assert.Equal(0, await run);
     }

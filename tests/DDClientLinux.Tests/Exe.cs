@@ -47,3 +47,27 @@ internal static class Display
         finally { File.Delete(png); }
     }
 }
+
+/// <summary>
+/// LiveDisplay in the test process. Its Start cannot be undone, so it is started once and switched
+/// off after each test that needs it: the X11 session tests need sessions on $DISPLAY.
+/// </summary>
+[System.Runtime.Versioning.SupportedOSPlatform("linux")]
+internal static class LiveSeat
+{
+    static bool s_started;
+    static readonly System.Reflection.PropertyInfo Enabled =
+        typeof(PriviRen.RC.DDClientLinux.Host.LiveDisplay).GetProperty(nameof(PriviRen.RC.DDClientLinux.Host.LiveDisplay.Enabled))!;
+
+    public static void On()
+    {
+        if (s_started) { Enabled.SetValue(null, true); return; }
+        s_started = true;
+        PriviRen.RC.DDClientLinux.Host.LiveDisplay.Start(_ => { });
+    }
+
+    /// <summary>The service started it in this process.</summary>
+    public static void StartedByTheService() => s_started = true;
+
+    public static void Off() => Enabled.SetValue(null, false);
+}

@@ -109,10 +109,10 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
     {
         Seat();
         // As the service starts: LiveDisplay reads the seat, the session follows what it publishes.
-        LiveDisplay.Start(Log);
+        LiveSeat.On();
         try
         {
-            Assert.Contains(Lines(), l => l.StartsWith($"[DISPLAY] The screen showing is user {_desk.Uid}'s Wayland desktop"));
+            Assert.True(Wait(() => LiveDisplay.Now.Target is { IsWayland: true } t && t.SessionUid == _desk.Uid, 3000), "LiveDisplay shows the user's Wayland desktop");
             using var op = SessionTests.Operator.Start();
             op.Next(5, 15000);   // the helper's first picture can take a while
             static bool Is(SkiaSharp.SKBitmap p, int x, int y, uint rgb) => SessionTests.Near(p.GetPixel(x, y), rgb);
@@ -125,9 +125,8 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
         }
         finally
         {
-            // Start cannot be undone; the X11 session tests need sessions on $DISPLAY again.
             Wait(() => !LinuxSession.IsActive, 10000);
-            typeof(LiveDisplay).GetProperty(nameof(LiveDisplay.Enabled))!.SetValue(null, false);
+            LiveSeat.Off();
         }
     }
 
