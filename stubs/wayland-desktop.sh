@@ -46,7 +46,7 @@ case "${2:-}" in
     echo $! >"$state/mutter.pid"
     # Up once mutter offers screen sharing on the bus and WirePlumber, which links the screen
     # cast's stream to its reader, has its policy in PipeWire.
-    for _ in $(seq 100); do
+    for _ in $(seq 300); do
       if "${as_user[@]}" dbus-send --session --print-reply --dest=org.freedesktop.DBus /org/freedesktop/DBus \
            org.freedesktop.DBus.NameHasOwner string:org.gnome.Mutter.ScreenCast 2>/dev/null | grep -q true &&
          "${as_user[@]}" pw-cli ls Client 2>/dev/null | grep -q 'WirePlumber \[export\]'; then
@@ -56,7 +56,8 @@ case "${2:-}" in
       fi
       sleep 0.1
     done
-    echo "mutter did not come up; see $state/mutter.log" >&2
+    echo "mutter did not come up:" >&2
+    tail -n 5 "$state"/*.log >&2
     exit 1 ;;
   stop) stop; "$here/seat.sh" stop ;;
   *) echo "usage: stubs/wayland-desktop.sh USER start|stop" >&2; exit 2 ;;

@@ -121,7 +121,7 @@ public class AgentServiceTests
             using (var c = new Client())
             {
                 Assert.False(c.Next("state").Connected);
-                using (var b = new Broker(Log))
+                using (var b = new BrokerConnectionTests.Broker())
                 {
                     b.Say("WELCOME;Id=123456789");
                     b.Say("TEMP-CODE;Code=AB12CD34");
@@ -173,40 +173,6 @@ public class AgentServiceTests
         $"CONNECT-REQUEST;Token={token};COMPANY={B64("Acme")};COMPANYID={B64(companyId)};STARS={B64("4")}";
 
     static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
-
-    /// <summary>The broker's end of a loopback link; the agent's end runs the real protocol.</summary>
-    sealed class Broker : IDisposable
-    {
-        readonly TcpClient _agent = new(), _broker;
-        readonly Thread _protocol;
-        readonly StreamReader _in;
-
-        public Broker(Action<string> log)
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            _agent.Connect((IPEndPoint)l.LocalEndpoint);
-            _broker = l.AcceptTcpClient();
-            l.Stop();
-            _broker.ReceiveTimeout = 10000;
-            var stream = _agent.GetStream();
-            _protocol = new Thread(() => DDMMSConnection.RunProtocol(stream, log)) { IsBackground = true };
-            _protocol.Start();
-            _in = new StreamReader(_broker.GetStream(), Encoding.UTF8);
-            Assert.StartsWith("HELLO;", Read());
-        }
-
-        public void Say(string line) => _broker.GetStream().Write(Encoding.UTF8.GetBytes(line + "\n"));
-
-        public string Read() => _in.ReadLine() ?? throw new EndOfStreamException("the agent closed the link");
-
-        public void Dispose()
-        {
-            _broker.Dispose();
-            Assert.True(_protocol.Join(5000), "the protocol did not end with the link");
-            _agent.Dispose();
-        }
-    }
 
     static void Until(Func<bool> ok)
     {

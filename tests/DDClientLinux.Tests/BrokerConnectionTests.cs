@@ -337,7 +337,7 @@ public class BrokerConnectionTests
     }
 
     /// <summary>A broker played over a loopback socket; the agent's side runs the real protocol.</summary>
-    sealed class Broker : IDisposable
+    internal sealed class Broker : IDisposable
     {
         public readonly ConcurrentQueue<string> Log = new();
         readonly TcpClient _agent = new(), _broker;
