@@ -71,7 +71,7 @@ internal static class IdentityKeyFile
     
     /// <summary>Atomic write with owner-only permissions from the moment the file exists:
     /// the mode is set on open, never changed after.</summary>
-    static void WritePrivateFile(string path, byte[] bytes)
+    internal static void WritePrivateFile(string path, byte[] bytes)
     {
         var tmp = path + ".tmp";
         var opts = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };

@@ -92,11 +92,6 @@ internal sealed class CompanyTrustStore
     void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-        var tmp = _path + ".tmp";
-        var opts = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows()) opts.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var f = new FileStream(tmp, opts))
-            JsonSerializer.Serialize(f, _saved);
-        File.Move(tmp, _path, overwrite: true);
+        DDClient.IdentityKeyFile.WritePrivateFile(_path, JsonSerializer.SerializeToUtf8Bytes(_saved));
     }
 }

@@ -48,12 +48,7 @@ internal sealed class UnattendedStore
         var held = new Held(Convert.ToBase64String(salt), Convert.ToBase64String(hash), Iterations);
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         // Owner-only from the moment the file exists, then moved over the old one in one step.
-        var tmp = _path + ".tmp";
-        var opts = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
-        if (!OperatingSystem.IsWindows()) opts.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var f = new FileStream(tmp, opts))
-            JsonSerializer.Serialize(f, held);
-        File.Move(tmp, _path, overwrite: true);
+        DDClient.IdentityKeyFile.WritePrivateFile(_path, JsonSerializer.SerializeToUtf8Bytes(held));
         _current = held;
         _log("[UNATTENDED] An unattended password was set (kept as a PBKDF2-SHA256 hash).");
     }
