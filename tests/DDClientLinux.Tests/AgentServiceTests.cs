@@ -174,11 +174,7 @@ public class AgentServiceTests
 
     static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
 
-    static void Until(Func<bool> ok)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!ok()) { Assert.True(sw.ElapsedMilliseconds < 10000, "timed out"); Thread.Sleep(50); }
-    }
+    static void Until(Func<bool> ok) => Assert.True(Poll.Until(ok, 10000, 50), "timed out");
 
     internal sealed class Dirs : IDisposable
     {

@@ -71,3 +71,15 @@ internal static class LiveSeat
 
     public static void Off() => Enabled.SetValue(null, false);
 }
+
+internal static class Poll
+{
+    /// <summary>Asks <paramref name="ok"/> every <paramref name="stepMs"/> until it says yes (true)
+    /// or <paramref name="ms"/> have passed (false).</summary>
+    public static bool Until(Func<bool> ok, int ms, int stepMs)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!ok()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(stepMs); }
+        return true;
+    }
+}

@@ -353,8 +353,7 @@ public sealed class FileTransferTests : IDisposable
 
     static void Until(Func<bool> what)
     {
-        var end = DateTime.UtcNow + Wait;
-        while (!what()) { if (DateTime.UtcNow > end) throw new TimeoutException(); Thread.Sleep(10); }
+        if (!Poll.Until(what, (int)Wait.TotalMilliseconds, 10)) throw new TimeoutException();
     }
 
     static string Dir(string parent, string name) => Directory.CreateDirectory(Path.Combine(parent, name)).FullName;

@@ -331,12 +331,7 @@ public class SessionTests
     internal static bool Near(SKColor c, uint rgb) =>
         Math.Abs(c.Red - (int)(rgb >> 16 & 0xff)) <= 12 && Math.Abs(c.Green - (int)(rgb >> 8 & 0xff)) <= 12 && Math.Abs(c.Blue - (int)(rgb & 0xff)) <= 12;
 
-    static bool Wait(Func<bool> ok, int ms = 3000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!ok()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(20); }
-        return true;
-    }
+    static bool Wait(Func<bool> ok, int ms = 3000) => Poll.Until(ok, ms, 20);
 
     static (int X, int Y, uint Mask) Pointer(nint d, nuint root)
     {

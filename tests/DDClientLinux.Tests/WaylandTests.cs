@@ -218,10 +218,5 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
 
     internal static string Run(string file, params string[] args) => Exe.Run(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true }).Out;
 
-    static bool Wait(Func<bool> ok, int ms)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!ok()) { if (sw.ElapsedMilliseconds > ms) return false; Thread.Sleep(200); }
-        return true;
-    }
+    static bool Wait(Func<bool> ok, int ms) => Poll.Until(ok, ms, 200);
 }
