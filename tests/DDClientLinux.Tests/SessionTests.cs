@@ -134,6 +134,29 @@ public class SessionTests
     }
 
     [Fact]
+    public void AScreenThatChangesOnceASecondKeepsItsQuality()
+    {
+        Paint("xc:#808080");
+        using var op = Operator.Start();
+        op.Next(5, 5000);
+        op.Quiet(1200);   // past the keyframe's second: that one whole frame may cost what it costs
+        int Drops() => op.Lines.Count(l => l.Contains("[ADAPT]") && l.Contains("dropping"));
+        int before = Drops();
+        // A small change about once a second: each is a cheap frame, and the passes between them
+        // send nothing, so they cost nothing.
+        for (int i = 0; i < 5; i++)
+        {
+            Paint($"xc:#808080 -fill white -draw 'rectangle {i * 20},0 {i * 20 + 15},15'");
+            op.Next(4, 2500);
+        }
+        Assert.Equal(before, Drops());
+        // A whole second with no frame: the one report sent before it may still count the last.
+        op.Quiet(1200);
+        op.Next(4, 2500);
+        Assert.Contains("|TC=0|TZ=0|TCAP=0.0|TENC=0.0|TSND=0.0|", Encoding.ASCII.GetString(op.Next(4, 2500)));
+    }
+
+    [Fact]
     public void SessionEndsOnStopCurrentAndOnAWrongPacket()
     {
         using (var op = Operator.Start())

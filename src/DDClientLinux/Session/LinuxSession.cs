@@ -369,12 +369,13 @@ internal sealed class LinuxSession
                     if (frame.Body is { } body && _tx.Send(5, body, body.Length))
                     {
                         enc.Commit();
+                        long t3 = Stopwatch.GetTimestamp();
+                        // Only a sent frame's times count: the report divides them by the frames sent.
                         frames++; bytesInSec += body.Length; tilesInSec += frame.TilesWritten;
+                        capMsSum += Stopwatch.GetElapsedTime(t0, t1).TotalMilliseconds;
+                        encMsSum += Stopwatch.GetElapsedTime(t1, t2).TotalMilliseconds;
+                        sndMsSum += Stopwatch.GetElapsedTime(t2, t3).TotalMilliseconds;
                     }
-                    long t3 = Stopwatch.GetTimestamp();
-                    capMsSum += Stopwatch.GetElapsedTime(t0, t1).TotalMilliseconds;
-                    encMsSum += Stopwatch.GetElapsedTime(t1, t2).TotalMilliseconds;
-                    sndMsSum += Stopwatch.GetElapsedTime(t2, t3).TotalMilliseconds;
                 }
 
                 // One second's report, for the heartbeat and the front stats.
