@@ -135,24 +135,30 @@ public class WaylandTests : IClassFixture<WaylandDesktop>
     {
         var t = Seat();
         var a = WaylandSource.Acquire(t, Log, out var why) ?? throw new Exception(why);
-        var b = WaylandSource.Acquire(t, Log, out why);
-        Assert.Same(a, b);
-        var pid = Assert.Single(Helpers());
-        Assert.Equal(_desk.Uid, Uid(pid));
-
+        var b = WaylandSource.Acquire(t, Log, out why) ?? throw new Exception(why);
+        // Each holder releases once, whatever fails, so the next test finds no helper.
         var picture = new WaylandPictureSource(a);
-        var input = new WaylandInputSink(b!);
-        Assert.True(a.WaitForPicture(TimeSpan.FromSeconds(15), out why), why);
-        picture.Dispose(); picture.Dispose();
-        Thread.Sleep(1500);
-        Assert.False(a.Dead);
-        Assert.Equal([pid], Helpers());
-        input.Dispose();
-        Assert.True(Wait(() => Helpers().Length == 0, 8000), "the helper ended with the last holder");
+        var input = new WaylandInputSink(b);
+        try
+        {
+            Assert.Same(a, b);
+            var pid = Assert.Single(Helpers());
+            // The pid is setpriv's until it has become the user and exec'd the helper.
+            Assert.True(Wait(() => Uid(pid) == _desk.Uid, 5000), "the helper runs as the user");
+
+            Assert.True(a.WaitForPicture(TimeSpan.FromSeconds(15), out why), why);
+            picture.Dispose(); picture.Dispose();
+            Thread.Sleep(1500);
+            Assert.False(a.Dead);
+            Assert.Equal([pid], Helpers());
+            input.Dispose();
+            Assert.True(Wait(() => Helpers().Length == 0, 8000), "the helper ended with the last holder");
+        }
+        finally { picture.Dispose(); input.Dispose(); }
 
         var c = WaylandSource.Acquire(t, Log, out why) ?? throw new Exception(why);
-        Assert.NotSame(a, c);
         c.Release();
+        Assert.NotSame(a, c);
     }
 
     [Fact]
