@@ -113,8 +113,10 @@ internal sealed class UpnpMapper
         try
         {
             // Only ControlUrl and ServiceType are used by SoapAsync, so GatewayHost is left empty.
-            await SoapAsync(new WanService { ControlUrl = _controlUrl, ServiceType = _serviceType }, "DeletePortMapping", DeleteBody(ExternalPort), ct).ConfigureAwait(false);
-            _log($"[UPNP] removed mapping for external :{ExternalPort}.");
+            // SoapAsync swallows its failures, so only its flag tells a removal from a refusal.
+            var (ok, _) = await SoapAsync(new WanService { ControlUrl = _controlUrl, ServiceType = _serviceType }, "DeletePortMapping", DeleteBody(ExternalPort), ct).ConfigureAwait(false);
+            _log(ok ? $"[UPNP] removed mapping for external :{ExternalPort}."
+                : "[UPNP] unmap failed (gateway refused or unreachable) — router will expire it on lease/reboot.");
         }
         catch (Exception ex) { _log($"[UPNP] unmap failed ({ex.Message}) — router will expire it on lease/reboot."); }
     }
