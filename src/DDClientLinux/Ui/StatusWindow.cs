@@ -360,6 +360,8 @@ internal sealed class StatusWindow : Window
                 _log(p.ExitCode == 0
                     ? "[UI] The service was started."
                     : $"[UI] The service was not started (pkexec exit {p.ExitCode} — password box cancelled?).");
+                // Released once its exit code is read, so no attempt keeps its handle to finalization.
+                p.Dispose();
             });
         }
         catch (Exception e)
