@@ -82,17 +82,17 @@ internal static class LiveDisplay
                     .Split('\0', StringSplitOptions.RemoveEmptyEntries));
                 // uint.MaxValue marks a status with no readable Uid line.
                 uint uid = DisplayChoice.StatusUid(File.ReadAllText(Path.Combine(dir, "status"))) ?? uint.MaxValue;
-                int? num = null;
+                int? socketDisplay = null;
                 foreach (string fd in Directory.EnumerateFileSystemEntries(Path.Combine(dir, "fd")))
                 {
                     // An fd can close while the directory is being listed; that entry is just
                     // skipped.
                     string? target; try { target = new FileInfo(fd).LinkTarget; } catch { continue; }
-                    if (DisplayChoice.SocketInode(target) is { } inode && sockets.TryGetValue(inode, out int d)) { num = d; break; }
+                    if (DisplayChoice.SocketInode(target) is { } inode && sockets.TryGetValue(inode, out int d)) { socketDisplay = d; break; }
                 }
                 // The display a socket is actually bound to wins over the one the command line
                 // names.
-                found.Add(new XServerFacts(pid, uid, vt, num ?? display, auth));
+                found.Add(new XServerFacts(pid, uid, vt, socketDisplay ?? display, auth));
             }
             catch { /* process exited between readdir and open — the next tick sees what is actually there */ }
         }

@@ -12,8 +12,8 @@ namespace PriviRen.RC.DDClientLinux.SelfTest;
 /// Captures one screen through exactly the code the remote agent uses and
 /// reports what happened.
 ///
-/// This is the L1a gate: it must pass on a PLAIN Ubuntu desktop before the
-/// program is worth anything more. It is written as straight prose lines,
+/// It must pass on a PLAIN Ubuntu desktop before the program is worth
+/// anything more. It is written as straight prose lines,
 /// because these runs are read and pasted by hand rather than parsed.
 ///
 /// It shares TileFrameEncoder and SkiaJpegCompressor with the remote agent
@@ -227,8 +227,7 @@ internal static class CaptureSelfTest
     private static string BuildLabel()
     {
         var asm = typeof(CaptureSelfTest).Assembly;
-        string info = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? asm.GetName().Version?.ToString() ?? "(unknown)";
-        return info;
+        return asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? asm.GetName().Version?.ToString() ?? "(unknown)";
     }
 
     /// <summary>

@@ -30,9 +30,9 @@ internal static class ClipboardSelfTest
 
         bool ok = true;
 
-        var atest = "héllo wörld — 日本語 🙂\nsecond line\ttab";
-        b.SetText(atest);
-        ok &= Wait("B's copy reaches A (UTF-8, newline, tab, accents, CJK, emoji)", aGot, atest, TimeSpan.FromSeconds(3));
+        var toA = "héllo wörld — 日本語 🙂\nsecond line\ttab";
+        b.SetText(toA);
+        ok &= Wait("B's copy reaches A (UTF-8, newline, tab, accents, CJK, emoji)", aGot, toA, TimeSpan.FromSeconds(3));
 
         // The hard one. B now owns the clipboard and may have heard about its
         // own copy come back. If it did, its viewer would be told to copy
@@ -41,23 +41,23 @@ internal static class ClipboardSelfTest
         // The sleep before this gives a possible echo 400 ms to arrive before B's list is checked.
         lock (bGot)
         {
-            bool echo = bGot.Contains(atest);
+            bool echo = bGot.Contains(toA);
             Console.WriteLine(echo
-                ? $"FAIL  B heard its own copy back (an echo)"
-                : $"PASS  no echo: B did not hear its own copy");
+                ? "FAIL  B heard its own copy back (an echo)"
+                : "PASS  no echo: B did not hear its own copy");
             ok &= !echo;
         }
 
-        var btest = "from A, going the other way";
-        a.SetText(btest);
-        ok &= Wait("A's copy reaches B (the selection changes hands)", bGot, btest, TimeSpan.FromSeconds(3));
+        var toB = "from A, going the other way";
+        a.SetText(toB);
+        ok &= Wait("A's copy reaches B (the selection changes hands)", bGot, toB, TimeSpan.FromSeconds(3));
 
         // Copying the same text twice in a row must still count as a change.
         lock (aGot) aGot.Clear();
         // aGot was cleared just before this, so only a fresh arrival passes; otherwise the first
-        // copy of atest would satisfy Wait at once.
-        b.SetText(atest);
-        ok &= Wait("the same text copied again still arrives", aGot, atest, TimeSpan.FromSeconds(3));
+        // copy of toA would satisfy Wait at once.
+        b.SetText(toA);
+        ok &= Wait("the same text copied again still arrives", aGot, toA, TimeSpan.FromSeconds(3));
 
         // Bigger than one transfer unit, so the chunked path is exercised.
         var big = new string('x', 256 * 1024 - 10);

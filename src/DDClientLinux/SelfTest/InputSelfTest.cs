@@ -71,9 +71,9 @@ internal static class InputSelfTest
                 keyOk &= up;
             }
 
-            (int errors, byte code_, byte request) = X11Errors.Take();
+            (int errors, byte errorCode, byte request) = X11Errors.Take();
             // X errors are reported but do not affect the verdict.
-            if (errors > 0) Say($"x errors   {errors} (last: code {code_} on request {request})");
+            if (errors > 0) Say($"x errors   {errors} (last: code {errorCode} on request {request})");
             bool pass = moved == 3 && keyOk;
             Say(pass ? "VERDICT: PASS" : "VERDICT: FAIL");
             return pass ? 0 : 1;

@@ -91,11 +91,11 @@ namespace PriviRen.RC.DDClientLinux.X11
         public (int Width, int Height)? SizeChange()
         {
             if (X11Native.XGetGeometry(_display, _root, out _, out _, out _,
-                    out var now, out var nowH, out _, out _) == 0)
+                    out var nowW, out var nowH, out _, out _) == 0)
                 return null;
             // Width and Height are fixed at construction, so after a resize this keeps reporting
             // the new size on every call for as long as this instance lives.
-            return (int)now != Width || (int)nowH != Height ? ((int)now, (int)nowH) : null;
+            return (int)nowW != Width || (int)nowH != Height ? ((int)nowW, (int)nowH) : null;
         }
 
         /// <summary>True once the X server's process is gone.</summary>
@@ -125,10 +125,10 @@ namespace PriviRen.RC.DDClientLinux.X11
             if (image == null) { FreeShmInfo(); why = "XShmCreateImage returned nothing"; return false; }
 
             // nsize is the image's scanline backing store: pitch times height.
-            nuint nsize = (nuint)((long)image->bytes_per_line * (long)image->height);
+            nuint nsize = (nuint)((long)image->bytes_per_line * image->height);
             // With mode 0600 only the segment's owner can use it, which is why an X server running
             // as another user needs the handover below.
-            int id = X11Native.shmget(0 /* IPC_PRIVATE */, nsize, 0x200 /* IPC_CREAT */ | 0x180 /* 0600 */);
+            int id = X11Native.shmget(X11Native.IPC_PRIVATE, nsize, X11Native.IPC_CREAT | X11Native.ShmMode0600);
             if (id < 0)
             {
                 int err = Marshal.GetLastPInvokeError();
@@ -151,7 +151,7 @@ namespace PriviRen.RC.DDClientLinux.X11
             if (addr == (IntPtr)(-1))
             {
                 int err = Marshal.GetLastPInvokeError();
-                X11Native.shmctl(id, 0 /* IPC_RMID */, IntPtr.Zero);
+                X11Native.shmctl(id, X11Native.IPC_RMID, IntPtr.Zero);
                 X11Native.DestroyImage(image);
                 FreeShmInfo();
                 why = $"shmat failed (errno {err})";
@@ -175,7 +175,7 @@ namespace PriviRen.RC.DDClientLinux.X11
             // Marking the segment for removal only after XSync has made the server attach it lets
             // it live on while both sides are attached. The kernel then frees it when the last one
             // detaches, so it cannot outlive this process even if Dispose never runs.
-            X11Native.shmctl(id, 0 /* IPC_RMID */, IntPtr.Zero);
+            X11Native.shmctl(id, X11Native.IPC_RMID, IntPtr.Zero);
 
             if (attached == 0 || attachError > 0)
             {
@@ -369,9 +369,9 @@ namespace PriviRen.RC.DDClientLinux.X11
             {
                 if (_shmImage != null)
                 {
-                    var shm = _shm->shmaddr;
+                    var addr = _shm->shmaddr;
                     X11Native.DestroyImage(_shmImage);
-                    X11Native.shmdt(shm);
+                    X11Native.shmdt(addr);
                     _shmImage = null;
                 }
                 FreeShmInfo();
@@ -387,9 +387,9 @@ namespace PriviRen.RC.DDClientLinux.X11
                 // the segment is already marked for removal, the last detach frees it.
                 X11Native.XShmDetach(_display, _shm);
                 X11Native.XSync(_display, 0);
-                var shm = _shm->shmaddr;
+                var addr = _shm->shmaddr;
                 X11Native.DestroyImage(_shmImage);
-                X11Native.shmdt(shm);
+                X11Native.shmdt(addr);
                 _shmImage = null;
             }
             FreeShmInfo();
