@@ -217,7 +217,7 @@ internal sealed class LinuxSession
     void PictureLoop()
     {
         var ct = _cts.Token;
-        long portionGen = -1;   // the generation whose missing screen was already reported
+        long reportedGen = -1;   // the generation whose missing screen was already reported
 
         while (!ct.IsCancellationRequested)
         {
@@ -227,9 +227,9 @@ internal sealed class LinuxSession
                 if (now.Target is null)
                 {
                     // Nothing to show right now. Said once per cause rather than once per retry.
-                    if (portionGen != now.Generation)
+                    if (reportedGen != now.Generation)
                     {
-                        portionGen = now.Generation;
+                        reportedGen = now.Generation;
                         _log($"[PICTURE] No screen to send: {now.Why}. Waiting for one.");
                     }
                     _stats = "FPS=0.0|MBPS=0.00|NOSCREEN=" + DisplayChoice.NoScreenCode(now.Session);
@@ -302,7 +302,7 @@ internal sealed class LinuxSession
             {
                 _log($"[PICTURE] ⚠ cannot open the screen: {why} — no picture{(LiveDisplay.Enabled ? "; trying again in 2 s" : "")}.");
                 if (!LiveDisplay.Enabled) return false;  // fixed-screen tool: nothing to wait for
-                ct.WaitHandle.WaitOne(2000);
+                ct.WaitHandle.WaitOne(reopenDelayMs);
                 return true;
             }
             _log($"[PICTURE] {screen.Width}x{screen.Height} on {target?.Display ?? "$DISPLAY"}, capture {screen.CapturePath}.");
@@ -322,8 +322,8 @@ internal sealed class LinuxSession
             var src = new byte[screen.Width * (long)screen.Height * 4];         // the whole screen
             // When the view is the whole screen, both names share one buffer. The capture then
             // lands directly in what is encoded, with no copy.
-            var view_buf = cropped ? new byte[vw * (long)vh * 4] : src;  // what is shown
-            var frame0 = new FrameBuffer(view_buf, vw, vh);
+            var viewBuf = cropped ? new byte[vw * (long)vh * 4] : src;  // what is shown
+            var viewFrame = new FrameBuffer(viewBuf, vw, vh);
             _stats = Stats(0, 0, enc, 0, 0, 0, 0, 0, vw, vh);
             int frames = 0;
             long bytesInSec = 0, tilesInSec = 0;
@@ -349,7 +349,7 @@ internal sealed class LinuxSession
                     {
                         if (!screen.Alive) { _log($"[PICTURE] The screen source ended: {screen.WhyNotAlive} — opening it again."); ct.WaitHandle.WaitOne(reopenDelayMs); return true; }
                         // A changed size is not a failure: start the picture again at the new size.
-                        if (screen.SizeChange() is { } newZero) { _log($"[PICTURE] The screen is now {newZero.Item1}x{newZero.Item2} (was {screen.Width}x{screen.Height}) — starting the picture again at the new size."); return true; }
+                        if (screen.SizeChange() is { } newSize) { _log($"[PICTURE] The screen is now {newSize.Width}x{newSize.Height} (was {screen.Width}x{screen.Height}) — starting the picture again at the new size."); return true; }
                         _log($"[PICTURE] ⚠ capture failed: {capErr} — retrying in 1 s.");
                         ct.WaitHandle.WaitOne(1000);
                         continue;
@@ -359,10 +359,10 @@ internal sealed class LinuxSession
                         // The view's own pixels, from the whole screen into the view's buffer.
                         int row = vw * 4;
                         for (int r = 0; r < vh; r++)
-                            Buffer.BlockCopy(src, ((vy + r) * screen.Width + vx) * 4, view_buf, r * row, row);
+                            Buffer.BlockCopy(src, ((vy + r) * screen.Width + vx) * 4, viewBuf, r * row, row);
                     }
                     long t1 = Stopwatch.GetTimestamp();
-                    var frame = enc.Encode(frame0, settings);
+                    var frame = enc.Encode(viewFrame, settings);
                     long t2 = Stopwatch.GetTimestamp();
                     // The encoder commits only once the frame has really been sent. A frame that
                     // was not sent does not advance what the encoder thinks the operator has.
@@ -382,7 +382,7 @@ internal sealed class LinuxSession
                 double secs = Stopwatch.GetElapsedTime(secStart).TotalSeconds;
                 if (secs >= 1.0)
                 {
-                    if (screen.SizeChange() is { } newZero) { _log($"[PICTURE] The screen is now {newZero.Item1}x{newZero.Item2} (was {screen.Width}x{screen.Height}) — starting the picture again at the new size."); return true; }
+                    if (screen.SizeChange() is { } newSize) { _log($"[PICTURE] The screen is now {newSize.Width}x{newSize.Height} (was {screen.Width}x{screen.Height}) — starting the picture again at the new size."); return true; }
                     // n is at least 1 so the averages do not divide by zero in a second with no
                     // frames, such as when the screen is off.
                     int n = Math.Max(1, frames);
@@ -424,7 +424,7 @@ internal sealed class LinuxSession
         ox = 0; oy = 0; ow = screen.Width; oh = screen.Height;
         _viewCount = 0; _mons = "";
         // Only an X display has monitors to name.
-        var monitors = (screen as X11PictureSource)?.Screen.Monitors(out var monWhy);
+        var monitors = (screen as X11PictureSource)?.Screen.Monitors(out _);
         // With one monitor or none, or with a source that is not X11, the result is view 0 on the
         // whole screen, _viewCount 0 and an empty _mons. No monitor choice is then offered.
         if (monitors is null || monitors.Count <= 1) return 0;      // nothing to choose between
@@ -490,7 +490,7 @@ internal sealed class LinuxSession
     {
         var ct = _cts.Token;
         // long.MinValue never matches a generation, so the first pass always sets up a clipboard.
-        long clipPortionGen = long.MinValue;
+        long clipGen = long.MinValue;
         try
         {
             while (!ct.IsCancellationRequested)
@@ -502,16 +502,16 @@ internal sealed class LinuxSession
                 }
                 else
                 {
-                    var portion = LiveDisplay.Now;
-                    if (portion.Generation != clipPortionGen)
+                    var now = LiveDisplay.Now;
+                    if (now.Generation != clipGen)
                     {
                         // Every screen change gets a new clipboard; the old one is retired
                         // off this thread.
-                        clipPortionGen = portion.Generation;
+                        clipGen = now.Generation;
                         var old = _clip; _clip = null;
                         if (old is not null) new Thread(old.Dispose) { IsBackground = true, Name = "ClipRetire" }.Start();
-                        if (portion.Target is { } wt && wt.IsWayland) Once("wlclip", "[CLIP] Clipboard text is not available on a Wayland desktop yet.");
-                        else if (portion.Target is not null) _clip = new X11Clipboard(_log, portion.Target, OnCustomerCopied);
+                        if (now.Target is { } wt && wt.IsWayland) Once("wlclip", "[CLIP] Clipboard text is not available on a Wayland desktop yet.");
+                        else if (now.Target is not null) _clip = new X11Clipboard(_log, now.Target, OnCustomerCopied);
                     }
                 }
                 ct.WaitHandle.WaitOne(500);
@@ -567,7 +567,7 @@ internal sealed class LinuxSession
                 // this machine's byte order, then a body. The length is capped at 1 << 26
                 // (67,108,864 bytes) before the buffer is allocated. Type 10 goes to file
                 // transfers and type 9 is an ASCII command.
-                if (type != 11) { if (type != 9 && type != 10) { _log($"[SESSION] ⚠ unexpected packet type {type} — ending the session."); break; } stream.ReadExactly(lenBuf); int omLen = BitConverter.ToInt32(lenBuf, 0); if (omLen < 0 || omLen > 1 << 26) { _log($"[SESSION] ⚠ packet length {omLen} — ending."); break; } var body = new byte[omLen]; stream.ReadExactly(body);
+                if (type != 11) { if (type != 9 && type != 10) { _log($"[SESSION] ⚠ unexpected packet type {type} — ending the session."); break; } stream.ReadExactly(lenBuf); int bodyLen = BitConverter.ToInt32(lenBuf, 0); if (bodyLen < 0 || bodyLen > 1 << 26) { _log($"[SESSION] ⚠ packet length {bodyLen} — ending."); break; } var body = new byte[bodyLen]; stream.ReadExactly(body);
                     if (type == 10) _files?.PushInbound(body); else Handle(Encoding.ASCII.GetString(body));
                 }
             }
@@ -585,7 +585,7 @@ internal sealed class LinuxSession
             var inp = Input();
             // Message coordinates are in the view's own space; the injector adds where
             // the view starts on the whole screen.
-            if (inp is XTestInjector xx) xx.SetOrigin(_originX, _originY);
+            if (inp is XTestInjector xtest) xtest.SetOrigin(_originX, _originY);
             inp?.Post(cmd);
             return;
         }

@@ -28,8 +28,7 @@ internal sealed class X11PictureSource : IPictureSource
     public bool Capture(byte[] bgrx, out string why)
     {
         // The count of fixed pad bytes is not part of IPictureSource, so it is dropped here.
-        long dummy;
-        return _s.Capture(bgrx, useFallback: false, out dummy, out why);
+        return _s.Capture(bgrx, useFallback: false, out _, out why);
     }
 
     public (int Width, int Height)? SizeChange() => _s.SizeChange();

@@ -31,7 +31,7 @@ sealed class ConsentWindow : Window
     int _left = initialCountdownSec;
 
     public ConsentWindow(
-        IReadOnlyDictionary<string, string> f,
+        IReadOnlyDictionary<string, string> fields,
         Action<string, bool> resolve,
         WindowIcon? icon)
     {
@@ -44,10 +44,10 @@ sealed class ConsentWindow : Window
         SizeToContent = SizeToContent.WidthAndHeight;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-        string company = Field(f, "COMPANY");
+        string company = Field(fields, "COMPANY");
         // A non-blank COMPANYID changes the wording and is the only case that offers the Trust
         // tick.
-        bool hasCompanyID = Field(f, "COMPANYID").Length > 0;
+        bool hasCompanyID = Field(fields, "COMPANYID").Length > 0;
 
         var panel = new StackPanel
         {
@@ -84,13 +84,13 @@ sealed class ConsentWindow : Window
 
         // Only a positive integer shows a rating. The star row is capped at ten, while the raw
         // number is kept in the text: "14" gives ten stars and "(14/10)".
-        if (int.TryParse(Field(f, "STARS"), out int stars) && stars > 0)
+        if (int.TryParse(Field(fields, "STARS"), out int stars) && stars > 0)
         {
             int shown = Math.Clamp(stars, 0, 10);
             panel.Children.Add(new TextBlock
             {
                 Text = new string('★', shown)
-                    + (Field(f, "HALO") == "1" ? "  😇" : "") + $"   ({stars}/10)",
+                    + (Field(fields, "HALO") == "1" ? "  😇" : "") + $"   ({stars}/10)",
                 FontSize = 16,
                 Foreground = new SolidColorBrush(Color.FromRgb(230, 190, 60)),
                 Margin = new Thickness(0, 0, 0, 10),
@@ -103,7 +103,7 @@ sealed class ConsentWindow : Window
             ("Location", "LOCATION"),
         })
         {
-            string v = Field(f, key);
+            string v = Field(fields, key);
             // Blank or missing fields are left out rather than shown with an empty value.
             if (v is { Length: > 0 } )
             {

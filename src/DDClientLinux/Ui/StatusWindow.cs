@@ -148,8 +148,8 @@ internal sealed class StatusWindow : Window
         // An empty first box counts as no problem, so no hint is shown; Set stays disabled through
         // the length checks in UpdatePasswordControls.
         if (a.Length == 0) return null;
-        var q = UnattendedStore.Problem(a);
-        if (q != null) return q;
+        var problem = UnattendedStore.Problem(a);
+        if (problem != null) return problem;
         // A mismatch is only reported once the second box has text, so the hint does not complain
         // while the first box is still being typed.
         if (b.Length > 0 && a != b) return "The two passwords don't match.";
