@@ -160,8 +160,7 @@ internal static class PeerAuth
           (binding == RoleBinding.Bound
             ? "peer's role-bound signature ✓."
             : "peer has no role-bound signature yet (an older build or server) — accepted for now."));
-      var stream = new EncryptedStream(wire, sendKey, sendPfx, recvKey, recvPfx);
-      return new Result { Stream = stream, PeerPubSpki = peer.MachinePub, PeerRoleBound = binding == RoleBinding.Bound };
+      return new Result { Stream = new EncryptedStream(wire, sendKey, sendPfx, recvKey, recvPfx), PeerPubSpki = peer.MachinePub, PeerRoleBound = binding == RoleBinding.Bound };
     }
     finally { ecdh.Dispose(); }
   }
@@ -510,7 +509,7 @@ internal static class PeerAuth
         // plaintext is delivered.
         _recv.Decrypt(nonce, frame.AsSpan(0, n), frame.AsSpan(n, GcmTagLen), plain, nonce);
       }
-      catch (System.Security.Cryptography.CryptographicException)
+      catch (CryptographicException)
       {
         throw new PeerAuthException(
           $"E2E frame authentication FAILED (tampered or desynced) — tearing down. " +
@@ -523,12 +522,12 @@ internal static class PeerAuth
     }
 
     /// <summary>Reads up to 4 bytes, returning 0 only on a clean EOF at a frame boundary.</summary>
-    private async Task<int> ReadAtMostAsync(byte[] four, CancellationToken ct)
+    private async Task<int> ReadAtMostAsync(byte[] lenBuf, CancellationToken ct)
     {
       int got = 0;
       while (got < 4)
       {
-        var r = await _inner.ReadAsync(four.AsMemory(got), ct).ConfigureAwait(false);
+        var r = await _inner.ReadAsync(lenBuf.AsMemory(got), ct).ConfigureAwait(false);
         // A partial prefix returns the count read so far, which the caller reports as truncation
         // rather than a clean EOF.
         if (r <= 0) return got;  // EOF: 0 if none read (clean close), < 4 if mid-prefix

@@ -27,8 +27,8 @@ internal static class IdentityKeyFile
         ECDsa? key = null;
         if (File.Exists(keyPath))
         {
-            var located = File.Exists(markerPath) ? File.ReadAllText(markerPath).Trim() : "";
-            if (marker.Length > 0 && located.Length > 0 && located != marker)
+            var recorded = File.Exists(markerPath) ? File.ReadAllText(markerPath).Trim() : "";
+            if (marker.Length > 0 && recorded.Length > 0 && recorded != marker)
                 log("[PEERAUTH] ⚠ This machine's id differs from the one its identity key was made under — the disk was " +
                     "copied to another install. Making a NEW identity; operators who pinned the old key must Reset security pin on this machine's tile.");
             else
@@ -38,11 +38,11 @@ internal static class IdentityKeyFile
                     key = ECDsa.Create();
                     key.ImportPkcs8PrivateKey(File.ReadAllBytes(keyPath), out _);
                 }
-                catch (Exception we)
+                catch (Exception ex)
                 {
                     key?.Dispose();
                     key = null;
-                    log($"[PEERAUTH] ⚠ The identity key file would not load ({we.GetType().Name}: {we.Message}) — " +
+                    log($"[PEERAUTH] ⚠ The identity key file would not load ({ex.GetType().Name}: {ex.Message}) — " +
                         "making a NEW identity.");
                 }
             }

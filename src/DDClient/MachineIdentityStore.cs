@@ -19,8 +19,8 @@ internal static class MachineIdentityStore
         if (s_cached != null) return s_cached;
         // Only a "linux-" machine id serves as the marker; any other leaves it empty.
         var m = PriviRen.RC.LogUpload.MachineId();
-        var markerDir = m.StartsWith("linux-", StringComparison.Ordinal) ? m : "";
-        return s_cached = IdentityKeyFile.LoadOrCreate(DefaultDirectory(), markerDir, log);
+        var marker = m.StartsWith("linux-", StringComparison.Ordinal) ? m : "";
+        return s_cached = IdentityKeyFile.LoadOrCreate(DefaultDirectory(), marker, log);
     }
     
     internal static string DefaultDirectory()

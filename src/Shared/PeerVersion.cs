@@ -71,10 +71,10 @@ internal static class VersionCompare
             }
         }
 
-        static int C(string[] parts, int i) => i < parts.Length
+        static int Component(string[] parts, int i) => i < parts.Length
             ? int.Parse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture)
             : 0;
-        return new Version(C(parts, 0), C(parts, 1), C(parts, 2));
+        return new Version(Component(parts, 0), Component(parts, 1), Component(parts, 2));
     }
 
     /// <summary>True only when both parse AND the candidate is strictly
