@@ -160,7 +160,7 @@ internal sealed class UpnpMapper
     /// by SoapAsync.
     /// </summary>
     private static string AddBody(int ext, int intr, string client, int lease) =>
-        "<u:AddPortMapping xmlns:u=\"__SVC__\">" +
+        $"<u:AddPortMapping xmlns:u=\"{ServiceTypePlaceholder}\">" +
         "<NewRemoteHost></NewRemoteHost>" +
         $"<NewExternalPort>{ext}</NewExternalPort>" +
         "<NewProtocol>TCP</NewProtocol>" +
@@ -175,7 +175,7 @@ internal sealed class UpnpMapper
     /// The external port and protocol must match AddBody's, or the router deletes nothing.
     /// </summary>
     private static string DeleteBody(int ext) =>
-        "<u:DeletePortMapping xmlns:u=\"__SVC__\">" +
+        $"<u:DeletePortMapping xmlns:u=\"{ServiceTypePlaceholder}\">" +
         "<NewRemoteHost></NewRemoteHost>" +
         $"<NewExternalPort>{ext}</NewExternalPort>" +
         "<NewProtocol>TCP</NewProtocol></u:DeletePortMapping>";

@@ -215,7 +215,7 @@ internal sealed class TileFrameEncoder
         // FULL always yields a body, even with zero dirty tiles. The rect count is strips plus
         // listed dirty tiles.
         if (_full)
-            return new TileFrame(FullFrameBody(frame, rects, out int sentWritten), sentWritten, isKey);
+            return new TileFrame(FullFrameBody(frame, rects, out int rectsWritten), rectsWritten, isKey);
         // In TILE mode with nothing changed, the body is null and nothing is sent, but isKey is
         // still reported.
         if (rects.Count > 0)
@@ -261,7 +261,7 @@ internal sealed class TileFrameEncoder
         bool intervalKey = false;
         // KeyFrameSeconds is scaled by 10,000,000 ticks per second, so 0 makes every frame a
         // keyframe. The MinValue check comes first because now minus long.MinValue would overflow.
-        if (!forceKey && (_lastKeyFrameTicks == long.MinValue || now - _lastKeyFrameTicks >= (long)st.KeyFrameSeconds * 10_000_000L))
+        if (!forceKey && (_lastKeyFrameTicks == long.MinValue || now - _lastKeyFrameTicks >= st.KeyFrameSeconds * 10_000_000L))
         {
             forceKey = true;
             intervalKey = true;
@@ -435,13 +435,13 @@ internal sealed class TileFrameEncoder
 /// <summary>The Skia JPEG compressor.</summary>
 internal sealed class SkiaJpegCompressor : IJpegCompressor
 {
-    public byte[] Compress(FrameBuffer frame, System.Drawing.Rectangle r, int quality)
+    public byte[] Compress(FrameBuffer frame, Rectangle r, int quality)
     {
         // The rect must be non-empty and lie wholly inside the frame, because the pixmap below
         // reads straight from the pinned buffer.
         if (r.X < 0 || r.Y < 0 || r.Right > frame.Width || r.Bottom > frame.Height || r.Width <= 0 || r.Height <= 0)
             throw new ArgumentOutOfRangeException(nameof(r), $"{r} is outside the {frame.Width}x{frame.Height} frame");
-        var info = new SkiaSharp.SKImageInfo(r.Width, r.Height, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Opaque);
+        var info = new SKImageInfo(r.Width, r.Height, SKColorType.Bgra8888, SKAlphaType.Opaque);
         // Pin the frame buffer and point a stride-aware pixmap at the rect —
         // no crop, no second copy. The pin is released when the encode returns.
         var pin = System.Runtime.InteropServices.GCHandle.Alloc(frame.Pixels, System.Runtime.InteropServices.GCHandleType.Pinned);
@@ -451,11 +451,11 @@ internal sealed class SkiaJpegCompressor : IJpegCompressor
             nint addr = pin.AddrOfPinnedObject() + r.Y * frame.Stride + r.X * 4;
             // Row bytes are the full frame stride, so the pixmap steps over the rest of each
             // source row.
-            using var dest = new SkiaSharp.SKPixmap(info, addr, frame.Stride);
-            var opts = new SkiaSharp.SKJpegEncoderOptions(
-                System.Math.Clamp(quality, 1, 100),
-                SkiaSharp.SKJpegEncoderDownsample.Downsample420,
-                SkiaSharp.SKJpegEncoderAlphaOption.Ignore);
+            using var dest = new SKPixmap(info, addr, frame.Stride);
+            var opts = new SKJpegEncoderOptions(
+                Math.Clamp(quality, 1, 100),
+                SKJpegEncoderDownsample.Downsample420,
+                SKJpegEncoderAlphaOption.Ignore);
             using var data = dest.Encode(opts)
                 ?? throw new InvalidOperationException($"Skia could not JPEG-encode {r}");
             // Copied out before the pin is freed in finally.

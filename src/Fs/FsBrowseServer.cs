@@ -190,20 +190,20 @@ internal sealed class FsBrowseServer
                 yield return Entry(infos.Current);
     }
 
-    static FsEntry Entry(FileSystemInfo i)
+    static FsEntry Entry(FileSystemInfo info)
     {
-        byte flags = i is DirectoryInfo ? FsBrowseProtocol.EntryDirectory : (byte)0;
-        if (i.Name.StartsWith('.')) flags |= FsBrowseProtocol.EntryHidden;
+        byte flags = info is DirectoryInfo ? FsBrowseProtocol.EntryDirectory : (byte)0;
+        if (info.Name.StartsWith('.')) flags |= FsBrowseProtocol.EntryHidden;
         long size = 0, modified = 0;
         try
         {
-            if (i.LinkTarget != null) flags |= FsBrowseProtocol.EntryReparse;
-            if (i is FileInfo fi) size = fi.Length;
-            modified = new DateTimeOffset(i.LastWriteTimeUtc).ToUnixTimeMilliseconds();
-            if (!OperatingSystem.IsWindows() && (i.UnixFileMode & UnixFileMode.UserWrite) == 0) flags |= FsBrowseProtocol.EntryReadOnly;
+            if (info.LinkTarget != null) flags |= FsBrowseProtocol.EntryReparse;
+            if (info is FileInfo fi) size = fi.Length;
+            modified = new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds();
+            if (!OperatingSystem.IsWindows() && (info.UnixFileMode & UnixFileMode.UserWrite) == 0) flags |= FsBrowseProtocol.EntryReadOnly;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { flags |= FsBrowseProtocol.EntryStatDenied; }
-        return new FsEntry { Name = i.Name, Size = size, ModifiedUnixMs = modified, Flags = flags };
+        return new FsEntry { Name = info.Name, Size = size, ModifiedUnixMs = modified, Flags = flags };
     }
 
     void Begin(string id, string status, string? resolved, string message)

@@ -46,7 +46,7 @@ namespace PriviRen.RC.DDClientLinux.Xfer
         private const int SenderFlagUpdate = 128;
 
         /// <summary>Sender flag: the token names an explicit destination folder.</summary>
-        private const int SenderFlagJobFolder = 256;
+        private const int SenderFlagDestination = 256;
 
         private readonly Action<string> _log;
         private readonly SessionTransport _tx;
@@ -244,7 +244,7 @@ namespace PriviRen.RC.DDClientLinux.Xfer
                     null, null, null, null, null, null, null,
                     (senderFlags, _) => Refusal(senderFlags),
                     (token, flags) => saveDir = ResolveReceiveRoot(token, flags, out minted),
-                    1024L * 1024 * 1024,
+                    MinFreeGb * 1024L * 1024 * 1024,
                     () => !channel.IsDisposed && DDMMSConnection.IsConnected,
                     null,
                     // The peer's Abort is normally the operator's cancel.
@@ -282,7 +282,7 @@ namespace PriviRen.RC.DDClientLinux.Xfer
             minted = false;
             // Needs both the flag and a non-empty token; otherwise the job folder under the inbox
             // is used.
-            if ((senderFlags & SenderFlagJobFolder) != 0 && !string.IsNullOrEmpty(token))
+            if ((senderFlags & SenderFlagDestination) != 0 && !string.IsNullOrEmpty(token))
             {
                 // An EXPLICIT destination: the console resolved it and is sending
                 // the transfer here on purpose.
@@ -313,7 +313,7 @@ namespace PriviRen.RC.DDClientLinux.Xfer
 
         /// <summary>
         /// Creates <paramref name="path"/> and any missing ancestors, handing EACH
-        /// NEW directory to the user — including the intermediates. Directing only
+        /// NEW directory to the user — including the intermediates. Handing over only
         /// the leaf leaves <c>IXRORIO Remote</c> root-owned, which is the user losing
         /// write the moment a second transfer lands.
         /// </summary>
@@ -344,21 +344,21 @@ namespace PriviRen.RC.DDClientLinux.Xfer
             if (minted) HandOne(saveDir, u);
             if (saved == null) return;
 
-            var directed = new HashSet<string>(StringComparer.Ordinal);
+            var handedOver = new HashSet<string>(StringComparer.Ordinal);
             foreach (var file in saved)
             {
                 // Only paths starting with saveDir are handed over; anything else in the list
                 // keeps its ownership.
                 if (!file.StartsWith(saveDir, StringComparison.Ordinal)) continue;
                 // The file first, then its parents up to the inbox. The loop stops
-                // at the first parent that was already directed.
+                // at the first parent that was already handed over.
                 HandOne(file, u);
                 // Climbs from the file's folder toward saveDir but never reaches saveDir itself,
                 // which is handed over only when minted. It stops at the first folder already in
                 // the set, since that folder's ancestors were handed over with it. For example,
                 // with saveDir /d/job and file /d/job/a/b/f, this hands over f, then /d/job/a/b,
                 // then /d/job/a.
-                for (var p = Path.GetDirectoryName(file); p != null && p.Length > saveDir.Length && directed.Add(p); p = Path.GetDirectoryName(p))
+                for (var p = Path.GetDirectoryName(file); p != null && p.Length > saveDir.Length && handedOver.Add(p); p = Path.GetDirectoryName(p))
                     HandOne(p, u);
             }
         }
@@ -404,10 +404,10 @@ namespace PriviRen.RC.DDClientLinux.Xfer
             }
             // Refused UP FRONT when a transfer is already running, so the walk
             // does not list everything only to be refused afterwards.
-            var busyFx = _xfer;
+            var current = _xfer;
             // _xfer is read once into a local. Null means no transfer has run yet, so nothing is
             // busy.
-            if (busyFx != null && !busyFx.IsFree)
+            if (current != null && !current.IsFree)
             {
                 _log("[XFER] pull refused before walking — another transfer is still running on this session.");
                 PullNone("BUSY", "another transfer is still running on this session — wait for it to finish, then retry"); return;
